@@ -1,0 +1,64 @@
+using Quartz;
+using Quartz.Impl;
+using Quartz.Spi;
+using SuperbugV2.Driver;
+
+namespace SuperbugV2.Scheduler
+{
+    public class QuartzScheduler
+    {
+        private readonly IServiceProvider _serviceProvider;
+
+        public QuartzScheduler(IServiceProvider serviceProvider) // Accept IServiceProvider
+        {
+            _serviceProvider = serviceProvider;
+        }
+
+        /// <summary>
+        /// Starts the Quartz scheduler and schedules the queue job to first run 10 s from now, then
+        /// repeat forever at the configured interval in seconds.
+        /// </summary>
+        public async Task Start(AppSettings appSettings1)
+        {
+            var schedulerFactory = new StdSchedulerFactory();
+            var scheduler = await schedulerFactory.GetScheduler();
+
+            // Set custom job factory to inject services into jobs
+            scheduler.JobFactory = new QuartzJobFactory(_serviceProvider);
+
+            await scheduler.Start();
+
+            // Define Queue Driver Job
+            var queueDriverJobDetail = JobBuilder.Create<QueueDriver>()
+                .WithIdentity("QueueDriverJob")
+                .Build();
+
+            // Check if the job is already running
+            var runningJobs = await scheduler.GetCurrentlyExecutingJobs();
+            // Only jobs running in this scheduler instance are seen. A running job causes an early
+            // return, so the trigger is not scheduled again.
+            bool isJobRunning = runningJobs.Any(job => job.JobDetail.Key.Name == "QueueDriverJob");
+
+            if (isJobRunning)
+            {
+                Console.WriteLine("QueueDriver job is already running.");
+                return;
+            }
+
+            var queueDriverTrigger = TriggerBuilder.Create()
+                .WithIdentity("QueueDriverTrigger")
+                .StartAt(DateTimeOffset.Now.AddSeconds(10))
+                .WithSimpleSchedule(x =>
+                {
+                    x.WithIntervalInSeconds(appSettings1.QuartzTime.QueueDriverJob)
+                     .RepeatForever();
+                })
+                .Build();
+
+            // Scheduling again under the same job and trigger names in a scheduler that already
+            // holds them throws an ObjectAlreadyExistsException.
+            await scheduler.ScheduleJob(queueDriverJobDetail, queueDriverTrigger);
+        }
+    }
+
+}
