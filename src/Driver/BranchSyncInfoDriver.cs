@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using Quartz;
 using Newtonsoft.Json;
-using SuperbugV2.Services;
 using System.Data.SqlClient;
 
 namespace SuperbugV2.Driver

@@ -58,6 +58,39 @@ namespace SuperbugV2.Scheduler
             // Scheduling again under the same job and trigger names in a scheduler that already
             // holds them throws an ObjectAlreadyExistsException.
             await scheduler.ScheduleJob(queueDriverJobDetail, queueDriverTrigger);
+
+            // Each driver is scheduled the same way, at its own interval.
+            await ScheduleDriver<CompanySyncInfoDriver>(scheduler, appSettings1.QuartzTime.CompanySyncInfoDriverJob);
+            await ScheduleDriver<BranchSyncInfoDriver>(scheduler, appSettings1.QuartzTime.BranchSyncInfoDriverJob);
+            await ScheduleDriver<ConnectedSensorSyncInfoDriver>(scheduler, appSettings1.QuartzTime.ConnectedSensorSyncInfoDriverJob);
+            await ScheduleDriver<DeviceActivationSyncInfoDriver>(scheduler, appSettings1.QuartzTime.DeviceActivationSyncInfoDriverJob);
+            await ScheduleDriver<JobConfigurationSyncInfoDriver>(scheduler, appSettings1.QuartzTime.JobConfigurationSyncInfoDriverJob);
+            await ScheduleDriver<CentralJobConfigurationSyncInfoDriver>(scheduler, appSettings1.QuartzTime.CentralJobConfigurationSyncInfoDriverJob);
+            await ScheduleDriver<SuperbugVersioningSyncInfoDriver>(scheduler, appSettings1.QuartzTime.SuperbugVersioningSyncInfoDriverJob);
+        }
+
+        /// <summary>
+        /// Schedules the driver as job "{name}Job" with trigger "{name}Trigger", first 10 s from
+        /// now, then forever at the given interval in seconds.
+        /// </summary>
+        private static async Task ScheduleDriver<T>(IScheduler scheduler, int intervalSeconds) where T : IJob
+        {
+            string name = typeof(T).Name;
+            var jobDetail = JobBuilder.Create<T>()
+                .WithIdentity(name + "Job")
+                .Build();
+
+            var trigger = TriggerBuilder.Create()
+                .WithIdentity(name + "Trigger")
+                .StartAt(DateTimeOffset.Now.AddSeconds(10))
+                .WithSimpleSchedule(x =>
+                {
+                    x.WithIntervalInSeconds(intervalSeconds)
+                     .RepeatForever();
+                })
+                .Build();
+
+            await scheduler.ScheduleJob(jobDetail, trigger);
         }
     }
 
