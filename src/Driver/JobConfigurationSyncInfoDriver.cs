@@ -118,7 +118,7 @@ namespace SuperbugV2.Driver
             {
                 using var conn = new MySqlConnection(_settings.ConnectionStrings.MariaDB);
                 await conn.OpenAsync();
-                await conn.ChangeDatabaseAsync("DatamanExternal");
+                await conn.ChangeDatabaseAsync("TelvodexExternal");
 
                 string insertQuery = @"
                 INSERT INTO MessageQueues (Type, Details, Status, Message, CreatedUtcDateTime, UpdatedUtcDateTime)

@@ -69,7 +69,7 @@ namespace SuperbugV2.Factory
                     await using var conn = new MySqlConnection(_settings.ConnectionStrings.MariaDB);
                     {
                         await conn.OpenAsync();
-                        await conn.ChangeDatabaseAsync("DatamanExternal");
+                        await conn.ChangeDatabaseAsync("TelvodexExternal");
                         
                         // One transaction per batch, so either all rows change or none do.
                         await using var transaction = await conn.BeginTransactionAsync();
@@ -108,7 +108,7 @@ namespace SuperbugV2.Factory
                 await using var connUd = new MySqlConnection(_settings.ConnectionStrings.MariaDB);
                 {
                     await connUd.OpenAsync();
-                    await connUd.ChangeDatabaseAsync("DatamanExternal");
+                    await connUd.ChangeDatabaseAsync("TelvodexExternal");
                     
                     await using var transaction = await connUd.BeginTransactionAsync();
 

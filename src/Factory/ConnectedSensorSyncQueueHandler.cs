@@ -78,7 +78,7 @@ namespace SuperbugV2.Factory
                         await conn.OpenAsync();
                         // The queue table lives in this schema, whatever database the connection
                         // string names.
-                        await conn.ChangeDatabaseAsync("DatamanExternal");
+                        await conn.ChangeDatabaseAsync("TelvodexExternal");
                         // One transaction covers the whole batch, so either every row gets the new
                         // status or none does.
                         using (var transaction = await conn.BeginTransactionAsync())
@@ -119,7 +119,7 @@ namespace SuperbugV2.Factory
                     using (var conn = new MySqlConnection(_settings.ConnectionStrings.MariaDB))
                     {
                         await conn.OpenAsync();
-                        await conn.ChangeDatabaseAsync("DatamanExternal");
+                        await conn.ChangeDatabaseAsync("TelvodexExternal");
                         using (var transaction = await conn.BeginTransactionAsync())
                         {
                             const string query = @"

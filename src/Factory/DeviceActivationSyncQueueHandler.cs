@@ -85,7 +85,7 @@ namespace SuperbugV2.Factory
                         await conn.OpenAsync();
                         // The queue table lives in this schema regardless of the connection
                         // string's default database.
-                        await conn.ChangeDatabaseAsync("DatamanExternal");
+                        await conn.ChangeDatabaseAsync("TelvodexExternal");
                         // A single transaction keeps the batch consistent: a failure on any row
                         // before commit leaves every row unchanged.
                         using (var transaction = await conn.BeginTransactionAsync())
@@ -124,7 +124,7 @@ namespace SuperbugV2.Factory
                     using (var conn = new MySqlConnection(_settings.ConnectionStrings.MariaDB))
                     {
                         await conn.OpenAsync();
-                        await conn.ChangeDatabaseAsync("DatamanExternal");
+                        await conn.ChangeDatabaseAsync("TelvodexExternal");
                         using (var transaction = await conn.BeginTransactionAsync())
                         {
                             const string query = @"

@@ -165,9 +165,9 @@ namespace SuperbugV2.Factory
                                 using (var conn = new MySqlConnection(_settings.ConnectionStrings.MariaDB))
                                 {
                                     await conn.OpenAsync();
-                                    // MessageQueues lives in the DatamanExternal schema, so the
+                                    // MessageQueues lives in the TelvodexExternal schema, so the
                                     // database is switched explicitly after opening.
-                                    await conn.ChangeDatabaseAsync("DatamanExternal");
+                                    await conn.ChangeDatabaseAsync("TelvodexExternal");
 
                                     using (var transaction = await conn.BeginTransactionAsync())
                                     {
@@ -209,7 +209,7 @@ namespace SuperbugV2.Factory
                                 using (var conn = new MySqlConnection(_settings.ConnectionStrings.MariaDB))
                                 {
                                     await conn.OpenAsync();
-                                    await conn.ChangeDatabaseAsync("DatamanExternal");
+                                    await conn.ChangeDatabaseAsync("TelvodexExternal");
 
                                     using (var transaction = await conn.BeginTransactionAsync())
                                     {
