@@ -119,7 +119,7 @@ namespace SuperbugV2.Factory
                                 // Every payload item marks its job as Triggered before it is
                                 // dispatched. A job with three items is therefore marked Triggered
                                 // three times.
-                                bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, ConfigurationJobStatusEnum.Triggered.ToString(), null);
+                                bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, ConfigurationJobStatusEnum.Triggered.ToString(), null, null);
 
                                 // A change key that matches none of these cases adds nothing to
                                 // the job list, so it neither passes nor fails the batch on its
