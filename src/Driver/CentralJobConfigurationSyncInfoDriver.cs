@@ -540,6 +540,9 @@ namespace SuperbugV2.Driver
                 metricCompanySiteAreaMap[metricName] = companyResults;
             }
 
+            // Area pairs with no stored threshold get the registry defaults, as Site pairs do.
+            entityThreshold = await GetDefaultThresholdRegistryAreaEntityType(metricCompanySiteAreaMap, metricToThresholds, entityThreshold);
+
             return entityThreshold;
         }
 
