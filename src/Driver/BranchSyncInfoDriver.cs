@@ -235,6 +235,9 @@ namespace SuperbugV2.Driver
                             operatingMap[branchIdOp] = new List<Dictionary<string, object>>();
                         operatingMap[branchIdOp].Add(row);
                     }
+                    // Closed for the same reason as the branch reader: the next command runs on
+                    // this connection.
+                    readerOperating.Close();
 
                     // 3. Fetch latest SiteVerifiedDate for each branchId via correct joining
                     string sqlSiteVerified = @"SELECT f.BranchId, f.ConvertedTimestamp
