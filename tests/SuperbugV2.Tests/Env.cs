@@ -1,0 +1,125 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Quartz;
+using Quartz.Impl;
+using SuperbugV2;
+using SuperbugV2.Driver;
+using SuperbugV2.Factory;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SuperbugV2.Tests
+{
+    /// <summary>
+    /// What the tests share: the service's settings and services joined as Program joins them,
+    /// MariaDB (with the stand-ins' rccp and log databases) and the HTTP stand-in's files in .run/.
+    /// </summary>
+    public static class Env
+    {
+        public static readonly string Root = FindRoot();
+        public static readonly AppSettings Settings = new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(Root, "src", "appsettings.json")).Build().Get<AppSettings>();
+        public static readonly IServiceProvider Services = BuildServices();
+        static string RequestLog => Path.Combine(Root, ".run", "requests.jsonl");
+        static long _nextId = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 100;
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "start.sh"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        static IServiceProvider BuildServices()
+        {
+            var services = new ServiceCollection();
+            services.AddSingleton(Settings);
+            services.AddHttpClient("DefaultClient");
+            services.AddSingleton(new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult());
+            services.AddSingleton<QueueHandlerFactory>();
+            services.AddTransient<QueueDriver>();
+            services.AddTransient<CompanySyncInfoDriver>();
+            services.AddHttpClient<BranchSyncInfoDriver>();
+            services.AddTransient<ConnectedSensorSyncInfoDriver>();
+            services.AddTransient<DeviceActivationSyncInfoDriver>();
+            services.AddTransient<JobConfigurationSyncInfoDriver>();
+            services.AddTransient<CentralJobConfigurationSyncInfoDriver>();
+            services.AddTransient<SuperbugVersioningSyncInfoDriver>();
+            return services.BuildServiceProvider();
+        }
+
+        public static T Get<T>() => Services.GetRequiredService<T>();
+
+        /// <summary>Runs the job as Quartz would fire it.</summary>
+        public static Task Run<T>() where T : IJob => Get<T>().Execute(null);
+
+        /// <summary>A job id no earlier run has used, so the HTTP stand-in holds no status for it.</summary>
+        public static long NewId() => Interlocked.Increment(ref _nextId);
+
+        public static void Exec(string sql, params object[] values)
+        {
+            using var conn = new MySqlConnection(Settings.ConnectionStrings.MariaDB);
+            conn.Open();
+            using var cmd = new MySqlCommand(sql, conn);
+            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue($"@p{i}", values[i] ?? DBNull.Value);
+            cmd.ExecuteNonQuery();
+        }
+
+        public static List<Dictionary<string, object>> Rows(string sql, params object[] values)
+        {
+            using var conn = new MySqlConnection(Settings.ConnectionStrings.MariaDB);
+            conn.Open();
+            using var cmd = new MySqlCommand(sql, conn);
+            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue($"@p{i}", values[i]);
+            using var reader = cmd.ExecuteReader();
+            var rows = new List<Dictionary<string, object>>();
+            while (reader.Read())
+            {
+                rows.Add(Enumerable.Range(0, reader.FieldCount)
+                    .ToDictionary(reader.GetName, i => reader.IsDBNull(i) ? null : reader.GetValue(i)));
+            }
+            return rows;
+        }
+
+        public static void Clear(params string[] tables)
+        {
+            foreach (var table in tables) Exec($"DELETE FROM {table}");
+        }
+
+        /// <summary>Queues a row in status New, as the drivers do, and gives its Id.</summary>
+        public static int Enqueue(string type, object details)
+        {
+            string json = details as string ?? JsonConvert.SerializeObject(details);
+            Exec(@"INSERT INTO TelvodexExternal.MessageQueues (Type, Details, Status, Message, CreatedUtcDateTime, UpdatedUtcDateTime)
+                   VALUES (@p0, @p1, 'New', 'Test', UTC_TIMESTAMP(), UTC_TIMESTAMP())", type, json);
+            return Convert.ToInt32(Rows("SELECT MAX(Id) AS Id FROM TelvodexExternal.MessageQueues")[0]["Id"]);
+        }
+
+        public static Dictionary<string, object> QueueRow(int id) =>
+            Rows("SELECT * FROM TelvodexExternal.MessageQueues WHERE Id = @p0", id).Single();
+
+        /// <summary>Puts these jobs into the HTTP stand-in's jobs file, which it reads on each call.</summary>
+        public static void WriteJobs(params object[] jobs) =>
+            File.WriteAllText(Path.Combine(Root, ".run", "jobs.json"), JsonConvert.SerializeObject(jobs));
+
+        /// <summary>Where the HTTP stand-in's request log ends now.</summary>
+        public static int RequestMark() => RequestLines().Length;
+
+        static string[] RequestLines() => File.Exists(RequestLog) ? File.ReadAllLines(RequestLog) : [];
+
+        /// <summary>Requests the HTTP stand-in received since the mark whose path ends with the given text.</summary>
+        public static List<JObject> Requests(int mark, string pathEnd) => RequestLines().Skip(mark)
+            .Select(JObject.Parse).Where(r => ((string)r["path"]).EndsWith(pathEnd)).ToList();
+
+        /// <summary>The request bodies as JSON, in the order they arrived.</summary>
+        public static List<JToken> Bodies(int mark, string pathEnd) =>
+            Requests(mark, pathEnd).Select(r => JToken.Parse((string)r["body"])).ToList();
+
+        /// <summary>The statuses reported for a job through UpdateJobStatus since the mark, in order.</summary>
+        public static List<string> Statuses(int mark, long jobId) => Bodies(mark, "/UpdateJobStatus")
+            .SelectMany(b => b).Where(s => (long)s["Id"] == jobId).Select(s => (string)s["Status"]).ToList();
+    }
+}
