@@ -15,8 +15,8 @@ namespace SuperbugV2.Scheduler
         }
 
         /// <summary>
-        /// Starts the Quartz scheduler and schedules the queue job to first run 10 s from now, then
-        /// repeat forever at the configured interval in seconds.
+        /// Starts the Quartz scheduler and schedules the queue job and the seven drivers to first
+        /// run 10 s from now, then repeat forever, each at its configured interval in seconds.
         /// </summary>
         public async Task Start(AppSettings appSettings1)
         {
