@@ -15,21 +15,6 @@ namespace SuperbugV2.Tests
         const string T2 = "00000000-0000-4000-8000-0000000000a2";
         const string T3 = "00000000-0000-4000-8000-0000000000a3";
 
-        static object ThresholdJob(long id, string action, string entityId, object thresholds, int maxRetry = 3) => new
-        {
-            ServerGuid = Env.Settings.ServerGuid,
-            Id = id,
-            Type = "ScalingThreshold",
-            Action = action,
-            CompanyId = 7,
-            EntityType = "Site",
-            EntityId = entityId,
-            Payload = JsonConvert.SerializeObject(thresholds),
-            RetryCount = 0,
-            MaxRetry = maxRetry,
-            IncludeInReporting = 1
-        };
-
         [Fact]
         public async Task PullConfigurationJobs_QueuesEachTypeAndReportsRetrievedThenQueued()
         {
@@ -37,8 +22,8 @@ namespace SuperbugV2.Tests
             long a = Env.NewId(), b = Env.NewId(), page = Env.NewId(), other = Env.NewId();
             var thresholds = new[] { new { ThresholdId = T1, Value = "5" } };
             Env.WriteJobs(
-                ThresholdJob(a, "Create", "10", thresholds),
-                ThresholdJob(b, "Update", "11", thresholds),
+                Env.Job(a, "ScalingThreshold", "Create", 7, "10", thresholds),
+                Env.Job(b, "ScalingThreshold", "Update", 7, "11", thresholds),
                 new { ServerGuid = Env.Settings.ServerGuid, Id = page, Type = "PageAccess", Action = "Enable", CompanyId = 7, Payload = "[]", MaxRetry = 3 },
                 new { ServerGuid = "another-server", Id = other, Type = "ScalingThreshold", Action = "Create", CompanyId = 7, Payload = "[]", MaxRetry = 3 });
             int mark = Env.RequestMark();
@@ -63,9 +48,9 @@ namespace SuperbugV2.Tests
             long create = Env.NewId(), update = Env.NewId(), delete = Env.NewId();
             int row = Env.Enqueue("JobConfigurationSyncInfo", new[]
             {
-                ThresholdJob(create, "Create", "10", new[] { new { ThresholdId = T1, Value = "5", Value2 = "6" } }),
-                ThresholdJob(update, "Update", "10", new[] { new { ThresholdId = T2, Value = "7", Value2 = "8" } }),
-                ThresholdJob(delete, "Delete", "10", new[] { new { ThresholdId = T3, Value = "0" } })
+                Env.Job(create, "ScalingThreshold", "Create", 7, "10", new[] { new { ThresholdId = T1, Value = "5", Value2 = "6" } }),
+                Env.Job(update, "ScalingThreshold", "Update", 7, "10", new[] { new { ThresholdId = T2, Value = "7", Value2 = "8" } }),
+                Env.Job(delete, "ScalingThreshold", "Delete", 7, "10", new[] { new { ThresholdId = T3, Value = "0" } })
             });
             int mark = Env.RequestMark();
 
@@ -127,7 +112,7 @@ namespace SuperbugV2.Tests
 
             // A job status reply whose own status is not 200 gives false.
             long known = Env.NewId();
-            Env.WriteJobs(ThresholdJob(known, "Create", "10", Array.Empty<object>()));
+            Env.WriteJobs(Env.Job(known, "ScalingThreshold", "Create", 7, "10", Array.Empty<object>()));
             var utility = new Utility(Env.Settings, Env.Get<IHttpClientFactory>(), null);
             Assert.True(await utility.CSCUpdateJobStatusAsync(known, "Triggered", null, null));
             Assert.False(await utility.CSCUpdateJobStatusAsync(Env.NewId(), "Triggered", null, null));
@@ -136,7 +121,7 @@ namespace SuperbugV2.Tests
             // PermanentlyFailed and the row Failed.
             Env.Clear("TelvodexExternal.MessageQueues", "threshold.entity_threshold");
             long job = Env.NewId();
-            int row = Env.Enqueue("JobConfigurationSyncInfo", new[] { ThresholdJob(job, "Delete", "10", new[] { new { ThresholdId = T1 } }, maxRetry: 1) });
+            int row = Env.Enqueue("JobConfigurationSyncInfo", new[] { Env.Job(job, "ScalingThreshold", "Delete", 7, "10", new[] { new { ThresholdId = T1 } }, maxRetry: 1) });
             int mark = Env.RequestMark();
             await Env.Run<QueueDriver>();
             Assert.Equal(new[] { "Triggered", "Failed", "Failed", "PermanentlyFailed", "Failed" }, Env.Statuses(mark, job));

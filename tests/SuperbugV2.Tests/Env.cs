@@ -101,6 +101,22 @@ namespace SuperbugV2.Tests
         public static Dictionary<string, object> QueueRow(int id) =>
             Rows("SELECT * FROM TelvodexExternal.MessageQueues WHERE Id = @p0", id).Single();
 
+        /// <summary>A configuration job for this server, as the central server hands it out.</summary>
+        public static object Job(long id, string type, string action, long companyId, string entityId, object payload, int maxRetry = 3) => new
+        {
+            ServerGuid = Settings.ServerGuid,
+            Id = id,
+            Type = type,
+            Action = action,
+            CompanyId = companyId,
+            EntityType = "Site",
+            EntityId = entityId,
+            Payload = JsonConvert.SerializeObject(payload),
+            RetryCount = 0,
+            MaxRetry = maxRetry,
+            IncludeInReporting = 1
+        };
+
         /// <summary>Puts these jobs into the HTTP stand-in's jobs file, which it reads on each call.</summary>
         public static void WriteJobs(params object[] jobs) =>
             File.WriteAllText(Path.Combine(Root, ".run", "jobs.json"), JsonConvert.SerializeObject(jobs));

@@ -33,20 +33,6 @@ namespace SuperbugV2.Tests
             Env.Exec("INSERT INTO rccp.ServerIdentifications (Guid) VALUES (@p0)", Guid);
         }
 
-        static object Job(long id, string type, string action, long companyId, string entityId, object payload, int maxRetry = 3) => new
-        {
-            Id = id,
-            Type = type,
-            Action = action,
-            CompanyId = companyId,
-            EntityType = "Site",
-            EntityId = entityId,
-            Payload = JsonConvert.SerializeObject(payload),
-            RetryCount = 0,
-            MaxRetry = maxRetry,
-            IncludeInReporting = 1
-        };
-
         static object Change(string key, object value) => new { changeKey = key, changedValue = JsonConvert.SerializeObject(value) };
 
         static string RuleParams(string metric, params string[] entityIds) => JsonConvert.SerializeObject(new
@@ -117,9 +103,9 @@ namespace SuperbugV2.Tests
             long enable = Env.NewId(), disable = Env.NewId(), create = Env.NewId();
             int row = Env.Enqueue("JobConfigurationSyncInfo", new[]
             {
-                Job(enable, "ScalingThreshold", "Enable", 7, "3", new[] { new { Metric = "GroupCounting" } }),
-                Job(disable, "ScalingThreshold", "Disable", 7, "1", new[] { new { Metric = "VisitDuration" } }),
-                Job(create, "ScalingThreshold", "Enable", 8, "5", new[] { new { Metric = "UniqueVisitor", Cron = "0 0 * * *" } })
+                Env.Job(enable, "ScalingThreshold", "Enable", 7, "3", new[] { new { Metric = "GroupCounting" } }),
+                Env.Job(disable, "ScalingThreshold", "Disable", 7, "1", new[] { new { Metric = "VisitDuration" } }),
+                Env.Job(create, "ScalingThreshold", "Enable", 8, "5", new[] { new { Metric = "UniqueVisitor", Cron = "0 0 * * *" } })
             });
             int mark = Env.RequestMark();
 
@@ -152,13 +138,13 @@ namespace SuperbugV2.Tests
             long enable = Env.NewId(), disable = Env.NewId();
             int row = Env.Enqueue("PageAccessSyncInfo", new[]
             {
-                Job(enable, "PageAccess", "Enable", 7, "10", new[]
+                Env.Job(enable, "PageAccess", "Enable", 7, "10", new[]
                 {
                     Change("LicenseType", new[] { "lic-new" }),
                     Change("CompanyAppPages", new Dictionary<string, object> { ["3"] = new[] { new { Id = "dashboard", IsDefaultPage = true }, new { Id = "reports", IsDefaultPage = false } } }),
                     Change("CompanyFile", new[] { "file-new" })
                 }),
-                Job(disable, "PageAccess", "Disable", 7, "10", new[] { Change("LicenseType", new[] { "lic-old" }), Change("CompanyFile", new[] { "file-old" }) })
+                Env.Job(disable, "PageAccess", "Disable", 7, "10", new[] { Change("LicenseType", new[] { "lic-old" }), Change("CompanyFile", new[] { "file-old" }) })
             });
             int mark = Env.RequestMark();
 
@@ -184,8 +170,8 @@ namespace SuperbugV2.Tests
                        VALUES ('lic-1', 'Site', '10', NOW(), 'OneOff', NOW(), NOW())");
             Env.Exec("INSERT INTO rccp.CompanyFiles (CompanyId, FileId) VALUES (7, 'file-1')");
             long rule = Env.NewId(), links = Env.NewId();
-            Env.Enqueue("JobConfigurationSyncInfo", new[] { Job(rule, "ScalingThreshold", "Enable", 7, "2", new[] { new { Metric = "groupcounting" } }) });
-            Env.Enqueue("PageAccessSyncInfo", new[] { Job(links, "PageAccess", "Enable", 7, "10", new[] { Change("LicenseType", new[] { "lic-1" }), Change("CompanyFile", new[] { "file-1" }) }) });
+            Env.Enqueue("JobConfigurationSyncInfo", new[] { Env.Job(rule, "ScalingThreshold", "Enable", 7, "2", new[] { new { Metric = "groupcounting" } }) });
+            Env.Enqueue("PageAccessSyncInfo", new[] { Env.Job(links, "PageAccess", "Enable", 7, "10", new[] { Change("LicenseType", new[] { "lic-1" }), Change("CompanyFile", new[] { "file-1" }) }) });
             int mark = Env.RequestMark();
 
             await Env.Run<QueueDriver>();
@@ -201,7 +187,7 @@ namespace SuperbugV2.Tests
             // is PermanentlyFailed and the row Failed with RetryCount + 1.
             Env.Clear("TelvodexExternal.MessageQueues");
             long failing = Env.NewId();
-            int row = Env.Enqueue("PageAccessSyncInfo", new[] { Job(failing, "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { new string('x', 101) }) }, maxRetry: 1) });
+            int row = Env.Enqueue("PageAccessSyncInfo", new[] { Env.Job(failing, "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { new string('x', 101) }) }, maxRetry: 1) });
             mark = Env.RequestMark();
 
             await Env.Run<QueueDriver>();
