@@ -4,10 +4,7 @@ using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quartz;
-using Quartz.Impl;
 using SuperbugV2;
-using SuperbugV2.Driver;
-using SuperbugV2.Factory;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -22,7 +19,7 @@ namespace SuperbugV2.Tests
         public static readonly string Root = FindRoot();
         public static readonly AppSettings Settings = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(Root, "src", "appsettings.json")).Build().Get<AppSettings>();
-        public static readonly IServiceProvider Services = BuildServices();
+        public static readonly IServiceProvider Services = new ServiceCollection().AddSuperbugV2(Settings).BuildServiceProvider();
         static string RequestLog => Path.Combine(Root, ".run", "requests.jsonl");
         static long _nextId = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 100;
 
@@ -31,24 +28,6 @@ namespace SuperbugV2.Tests
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "start.sh"))) dir = dir.Parent;
             return dir.FullName;
-        }
-
-        static IServiceProvider BuildServices()
-        {
-            var services = new ServiceCollection();
-            services.AddSingleton(Settings);
-            services.AddHttpClient("DefaultClient");
-            services.AddSingleton(new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult());
-            services.AddSingleton<QueueHandlerFactory>();
-            services.AddTransient<QueueDriver>();
-            services.AddTransient<CompanySyncInfoDriver>();
-            services.AddHttpClient<BranchSyncInfoDriver>();
-            services.AddTransient<ConnectedSensorSyncInfoDriver>();
-            services.AddTransient<DeviceActivationSyncInfoDriver>();
-            services.AddTransient<JobConfigurationSyncInfoDriver>();
-            services.AddTransient<CentralJobConfigurationSyncInfoDriver>();
-            services.AddTransient<SuperbugVersioningSyncInfoDriver>();
-            return services.BuildServiceProvider();
         }
 
         public static T Get<T>() => Services.GetRequiredService<T>();
