@@ -40,8 +40,8 @@ namespace SuperbugV2.Driver
                 // GET BRANCH INFO
                 var branchInfos = await GetFFbranchAsync();
 
-                // An empty list also results when the branch query itself failed, because
-                // GetFFbranchAsync swallows that error.
+                // A failed query throws from GetFFbranchAsync to the catch below, so nothing is
+                // queued from a partial read.
                 if (branchInfos == null || branchInfos.Count == 0)
                 {
                     Console.WriteLine("No device activation found to insert into queue.");
@@ -321,10 +321,9 @@ namespace SuperbugV2.Driver
             catch (Exception ex)
             {
                 Console.WriteLine($"Error fetching ffbranches: {ex}");
+                throw;
             }
 
-            // If a step fails, the branches read before the failure are still returned. They may
-            // lack the hours and verification fields, and they are queued anyway.
             return ffbranches;
         }
     }

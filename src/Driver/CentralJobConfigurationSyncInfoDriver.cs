@@ -125,7 +125,7 @@ namespace SuperbugV2.Driver
                             else
                             {
                                 retryCount++;
-                                var error = apiResponse?.Error.ToString();
+                                var error = apiResponse?.Error?.ToString();
                                 await _logger.LogErrorAsync($"Error posting sync configuration jobs from API (RetryCount {retryCount})", error);
                             }
                         }
@@ -347,6 +347,12 @@ namespace SuperbugV2.Driver
 
                 // Format rule-specific condition
                 conditions.Add($"(EntityType = 'Site' AND EntityId IN ({entityIdsString}) AND ThresholdId IN ({thresholdIdString}))");
+            }
+
+            // With no condition there is nothing to look up or to fill with defaults.
+            if (!conditions.Any())
+            {
+                return entityThreshold;
             }
 
             // Combine all conditions into one WHERE clause using OR
@@ -664,6 +670,7 @@ namespace SuperbugV2.Driver
 
             var missing = expectedCombinations
                 .Where(x => !existingCombinations.Contains((x.EntityId, x.ThresholdId, x.CompanyId)))
+                .Distinct()
                 .ToList();
 
             //Step 3: Insert missing ones with default values

@@ -39,8 +39,8 @@ namespace SuperbugV2.Driver
             try
             {
                 Console.WriteLine("Sync job started...");
-                // If the read fails, GetCompaniesAsync returns whatever rows it read before the
-                // failure, so a run can queue a partial set.
+                // If the read fails, GetCompaniesAsync throws to the catch below, so a run never
+                // queues a partial set.
                 var companyInfos = await GetCompaniesAsync();
 
                 if (companyInfos == null || companyInfos.Count == 0)
@@ -159,6 +159,7 @@ namespace SuperbugV2.Driver
             catch (Exception ex)
             {
                 Console.WriteLine($"Error fetching companies: {ex}");
+                throw;
             }
 
             return companies;

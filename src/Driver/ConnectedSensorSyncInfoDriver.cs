@@ -39,8 +39,8 @@ namespace SuperbugV2.Driver
             try
             {
                 Console.WriteLine("Sync job started...");
-                // A read failure returns the rows gathered so far, which can be none, so the run
-                // may queue a partial set or exit early.
+                // A read failure throws from GetConnectedSensorAsync to the catch below, so the run
+                // queues no partial set.
                 var connectedSensor = await GetConnectedSensorAsync();
 
                 if (connectedSensor == null || connectedSensor.Count == 0)
@@ -168,6 +168,7 @@ namespace SuperbugV2.Driver
             catch (Exception ex)
             {
                 Console.WriteLine($"Error fetching Connected Sensor: {ex}");
+                throw;
             }
 
             return connectedSensor;

@@ -37,8 +37,8 @@ namespace SuperbugV2.Driver
             try
             {
                 Console.WriteLine("Sync job started...");
-                // If the query fails, the rows read up to that point are returned, so the queue
-                // may receive a partial set.
+                // If the query fails, GetDeviceActivationAsync throws to the catch below, so no
+                // partial set is queued.
                 var deviceActivation = await GetDeviceActivationAsync();
 
                 if (deviceActivation == null || deviceActivation.Count == 0)
@@ -165,6 +165,7 @@ namespace SuperbugV2.Driver
             catch (Exception ex)
             {
                 Console.WriteLine($"Error fetching device activation: {ex}");
+                throw;
             }
 
             return companies;

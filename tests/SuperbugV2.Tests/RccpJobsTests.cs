@@ -77,6 +77,13 @@ namespace SuperbugV2.Tests
             Assert.Equal("0|00:00-00:00|1|00:00-00:00|2|00:00-00:00|3|00:00-00:00|4|00:00-00:00|5|00:00-00:00|6|00:00-00:00|", (string)south["OperatingHour"]);
             Assert.Equal(new DateTime(1900, 1, 1), (DateTime)south["SiteVerifiedDate"]);
             Assert.False((bool)south["SiteIsVerified"]);
+
+            // When the verification query fails, no branch is queued without its fields.
+            Env.Clear("TelvodexExternal.MessageQueues");
+            Env.Exec("RENAME TABLE rccp.FFVerificationStudyReports TO rccp.FFVerificationStudyReportsOff");
+            try { await Env.Run<BranchSyncInfoDriver>(); }
+            finally { Env.Exec("RENAME TABLE rccp.FFVerificationStudyReportsOff TO rccp.FFVerificationStudyReports"); }
+            Assert.Empty(Env.Rows("SELECT * FROM TelvodexExternal.MessageQueues"));
         }
 
         [Fact]
