@@ -46,12 +46,12 @@ namespace SuperbugV2.Factory
             }
 
             // Extract Details and deserialize into a list
-            var detailsList = messageQueueVMs.Select(x => x.Details).FirstOrDefault();
+            var detailsList = messageQueueVMs.Select(x => x.Details).Where(x => x != null);
 
             List<object> companySyncInfoList = new List<object>();
-            // The body is built from the first message's Details only. If that is null, an empty
-            // JSON array is posted.
-            if (detailsList != null) companySyncInfoList = JsonConvert.DeserializeObject<List<object>>(detailsList);
+            // The body joins the Details of every message; a null Details adds nothing, so a batch
+            // with none posts an empty JSON array.
+            foreach (var details in detailsList) companySyncInfoList.AddRange(JsonConvert.DeserializeObject<List<object>>(details) ?? new List<object>());
 
             try
             {

@@ -48,16 +48,16 @@ namespace SuperbugV2.Factory
                 return;
             }
 
-            // Only the first message's Details is sent; the payload of every later message in the
-            // batch is ignored, yet all of them are marked with the same outcome.
-            String result = messageQueueVMs.Select(x => x.Details).FirstOrDefault();
+            // The Details of every message are sent together, and all of them are marked with the
+            // same outcome.
+            var results = messageQueueVMs.Select(x => x.Details).Where(x => x != null);
             List<dynamic> queueRequests = new();
 
-            // A null Details leaves the list empty, so an empty JSON array "[]" is still posted.
-            if (result != null)
+            // A null Details adds nothing, so with none an empty JSON array "[]" is still posted.
+            foreach (var result in results)
             {
                 // Deserialize the Details property into a list of objects
-                queueRequests = JsonConvert.DeserializeObject<List<dynamic>>(result);
+                queueRequests.AddRange(JsonConvert.DeserializeObject<List<dynamic>>(result) ?? new List<dynamic>());
             }
 
             // Any exception, including one from deserialization being outside this block, is

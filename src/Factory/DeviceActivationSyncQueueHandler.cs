@@ -56,16 +56,16 @@ namespace SuperbugV2.Factory
                 return;
             }
 
-            // Only the first message's Details becomes the request body; all rows are still
-            // updated as one batch.
-            String result = messageQueueVMs.Select(x => x.Details).FirstOrDefault();
+            // The Details of every message become one request body; all rows are updated as one
+            // batch.
+            var results = messageQueueVMs.Select(x => x.Details).Where(x => x != null);
             List<dynamic> queueRequests = new();
 
-            // With null Details the list stays empty and "[]" is posted.
-            if (result != null)
+            // A null Details adds nothing; with none the list stays empty and "[]" is posted.
+            foreach (var result in results)
             {
                 // Deserialize the Details property into a list of objects
-                queueRequests = JsonConvert.DeserializeObject<List<dynamic>>(result);
+                queueRequests.AddRange(JsonConvert.DeserializeObject<List<dynamic>>(result) ?? new List<dynamic>());
             }
 
             try

@@ -45,19 +45,17 @@ namespace SuperbugV2.Factory
                 return;
             }
 
-            // Only the first message's Details is read; it is expected to hold a JSON array of all
-            // requests, and the Details of later messages in the batch are ignored.
-            var details = messageQueueVMs.Select(x => x.Details).FirstOrDefault();
+            // The Details of every message are read; each holds a JSON array of requests.
+            var details = messageQueueVMs.Select(x => x.Details).Where(x => x != null).ToList();
 
             List<CompanyCreationDetailsVM> detailsVMs = new List<CompanyCreationDetailsVM>();
 
             bool updateSyncStatus = false;
 
-            if (details != null)
+            if (details.Any())
             {
-                // A null or "null" Details string yields null here, which skips processing and
-                // leaves every message status untouched.
-                detailsVMs = JsonConvert.DeserializeObject<List<CompanyCreationDetailsVM>>(details);
+                // The requests of every message are joined; a "null" Details adds none.
+                detailsVMs = details.SelectMany(x => JsonConvert.DeserializeObject<List<CompanyCreationDetailsVM>>(x) ?? new List<CompanyCreationDetailsVM>()).ToList();
 
                 List<Dictionary<string, object>> jobIds = new List<Dictionary<string, object>>();
                 List<CompanyCreationRequestVM> payload = new List<CompanyCreationRequestVM>();

@@ -80,6 +80,14 @@ namespace SuperbugV2.Tests
             Assert.Equal(valid, (long)Env.Bodies(mark, "/AccountInfo/StartV9CompanyV2").Single()["CompanyRequestId"]);
             Assert.Equal($"?CompanyRequestId={valid}", (string)Env.Requests(mark, "/GetCompanyCreationStatus").Single()["query"]);
             Assert.Equal("Done", Env.QueueRow(row)["Status"]);
+
+            // A batch of two rows sends the requests of both.
+            long first = Env.NewId(), second = Env.NewId();
+            mark = Env.RequestMark();
+            await Env.RunBatch("V9CompanyCreationSyncInfo",
+                new[] { new { Id = first, ServerGuid = Env.Settings.ServerGuid, CompanyName = "First", RequestFinancialEntityName = "First Ltd", UserEmailAddress = "it@first.example" } },
+                new[] { new { Id = second, ServerGuid = Env.Settings.ServerGuid, CompanyName = "Second", RequestFinancialEntityName = "Second Ltd", UserEmailAddress = "it@second.example" } });
+            Assert.Equal(new[] { first, second }, Env.Bodies(mark, "/AccountInfo/StartV9CompanyV2").Select(b => (long)b["CompanyRequestId"]));
         }
 
         [Fact]

@@ -35,6 +35,9 @@ namespace SuperbugV2.Tests
             Assert.Equal(new[] { "SER-1 1 7", "SER-2 0 " }, events.Select(e => $"{e["DeviceSerial"]} {e["IsActive"]} {e["CompanyId"]}").OrderBy(e => e));
             Assert.All(events, e => Assert.Equal("5e6f7a8b-0000-4000-8000-000000000005", (string)e["ServerGuid"]));
             Assert.Equal("Done", Env.Rows("SELECT Status FROM TelvodexExternal.MessageQueues").Single()["Status"]);
+            // A batch of two rows posts the events of both.
+            var batch = await Env.SentInBatch("DeviceActivationSyncInfo", "/SyncDeviceActivationAsync", new[] { new { DeviceSerial = "SER-3" } }, new[] { new { DeviceSerial = "SER-4" } });
+            Assert.Equal(new[] { "SER-3", "SER-4" }, batch.Select(e => (string)e["DeviceSerial"]));
         }
 
         [Fact]

@@ -5,6 +5,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quartz;
 using SuperbugV2;
+using SuperbugV2.Factory;
+using SuperbugV2.ViewModel;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -75,6 +77,26 @@ namespace SuperbugV2.Tests
             Exec(@"INSERT INTO TelvodexExternal.MessageQueues (Type, Details, Status, Message, CreatedUtcDateTime, UpdatedUtcDateTime)
                    VALUES (@p0, @p1, 'New', 'Test', UTC_TIMESTAMP(), UTC_TIMESTAMP())", type, json);
             return Convert.ToInt32(Rows("SELECT MAX(Id) AS Id FROM TelvodexExternal.MessageQueues")[0]["Id"]);
+        }
+
+        /// <summary>
+        /// Queues a row for each Details and hands them to the handler of the Type, as the factory
+        /// gives it, in one batch; gives the row Ids.
+        /// </summary>
+        public static async Task<int[]> RunBatch(string type, params object[] details)
+        {
+            var rows = details.Select(d => new MessageQueueVM { Id = Enqueue(type, d), Type = type, Details = d as string ?? JsonConvert.SerializeObject(d), Status = "New" }).ToList();
+            await Get<QueueHandlerFactory>().GetHandler(type).ProcessQueuesInBulkAsync(rows);
+            return rows.Select(r => r.Id).ToArray();
+        }
+
+        /// <summary>Runs a batch of rows that post to the central server; gives the one body it received.</summary>
+        public static async Task<JToken> SentInBatch(string type, string pathEnd, params object[] details)
+        {
+            int mark = RequestMark();
+            var ids = await RunBatch(type, details);
+            Assert.All(ids, id => Assert.Equal("Done", QueueRow(id)["Status"]));
+            return Bodies(mark, pathEnd).Single();
         }
 
         public static Dictionary<string, object> QueueRow(int id) =>

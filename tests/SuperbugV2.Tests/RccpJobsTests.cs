@@ -55,6 +55,9 @@ namespace SuperbugV2.Tests
             var companies = await SyncThroughQueue<CompanySyncInfoDriver>("/SyncCompanyInfo");
 
             Assert.Equal(new[] { "1 Acme", "2 Globex" }, companies.Select(c => $"{c["ID"]} {c["Name"]}"));
+            // A batch of two rows posts the companies of both.
+            var batch = await Env.SentInBatch("CompanySyncInfo", "/SyncCompanyInfo", new[] { new { ID = 3 } }, new[] { new { ID = 4 } });
+            Assert.Equal(new[] { 3, 4 }, batch.Select(c => (int)c["ID"]));
         }
 
         [Fact]
@@ -77,6 +80,9 @@ namespace SuperbugV2.Tests
             Assert.Equal("0|00:00-00:00|1|00:00-00:00|2|00:00-00:00|3|00:00-00:00|4|00:00-00:00|5|00:00-00:00|6|00:00-00:00|", (string)south["OperatingHour"]);
             Assert.Equal(new DateTime(1900, 1, 1), (DateTime)south["SiteVerifiedDate"]);
             Assert.False((bool)south["SiteIsVerified"]);
+            // A batch of two rows posts the branches of both.
+            var batch = await Env.SentInBatch("BranchSyncInfo", "/SyncBranchInfo", new[] { new { ID = 3 } }, new[] { new { ID = 4 } });
+            Assert.Equal(new[] { 3, 4 }, batch.Select(b => (int)b["ID"]));
 
             // When the verification query fails, no branch is queued without its fields.
             Env.Clear("TelvodexExternal.MessageQueues");
@@ -98,6 +104,9 @@ namespace SuperbugV2.Tests
             Assert.Equal(new[] { "SEN-1 CAM-1 CS-1 7", "SEN-2 CAM-1 CS-1 7" },
                 sensors.Select(s => $"{s["SensorSerial"]} {s["ParentSerial"]} {s["ParentDeviceSerial"]} {s["CompanyId"]}").OrderBy(s => s));
             Assert.All(sensors, s => Assert.Equal(Guid, (string)s["ServerGuid"]));
+            // A batch of two rows posts the sensors of both.
+            var batch = await Env.SentInBatch("ConnectedSensorSyncInfo", "/SyncConnectedSensorAsync", new[] { new { SensorSerial = "SEN-3" } }, new[] { new { SensorSerial = "SEN-4" } });
+            Assert.Equal(new[] { "SEN-3", "SEN-4" }, batch.Select(s => (string)s["SensorSerial"]));
         }
 
         [Fact]
