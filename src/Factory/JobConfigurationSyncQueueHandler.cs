@@ -42,18 +42,17 @@ namespace SuperbugV2.Factory
                 return;
             }
 
-            // Take the payload from the first message
-            string? jsonPayload = messageQueueVMs.Select(x => x.Details).FirstOrDefault();
+            // Take the payloads of every message
+            var jsonPayloads = messageQueueVMs.Select(x => x.Details).Where(x => x != null).ToList();
             string serverGuid = "";
             List<ScalingThresholdJobVM> jobList = new List<ScalingThresholdJobVM>();
             bool allJobsSuccess = false;
-            if (jsonPayload != null)
+            if (jsonPayloads.Any())
             {
-                // Deserialize the payload into ScalingThresholdJobVM
+                // Deserialize the payloads into ScalingThresholdJobVM
                 serverGuid = _settings.ServerGuid;
-                // A JSON "null" payload yields a null list; the null check below then skips all
-                // processing and no message status is changed.
-                jobList = JsonConvert.DeserializeObject<List<ScalingThresholdJobVM>>(jsonPayload);
+                // The jobs of every payload are joined; a JSON "null" payload adds none.
+                jobList = jsonPayloads.SelectMany(x => JsonConvert.DeserializeObject<List<ScalingThresholdJobVM>>(x) ?? new List<ScalingThresholdJobVM>()).ToList();
                 List<Dictionary<string, object>> jobIds = new List<Dictionary<string, object>>();
                 if (jobList != null)
                 {
@@ -152,11 +151,11 @@ namespace SuperbugV2.Factory
                         }
                         // Check if all Jobs success
                         allJobsSuccess = jobIds.All(x => x.ContainsKey("Success") && (bool)x["Success"] == true);
-                        // Throws when no job was processed: jobIds only gets an entry from the
-                        // switch cases, so a job list that is empty, or whose actions are all
-                        // outside Create/Update/Delete/Enable/Disable, leaves it empty. This throw
-                        // happens outside the try below, so it escapes the method.
-                        var firstJobId = (long)jobIds[0]["JobId"];
+                        // The jobs that failed, reported below when the batch fails. jobIds only
+                        // gets an entry from the switch cases, so a job list that is empty, or
+                        // whose actions are all outside Create/Update/Delete/Enable/Disable, leaves
+                        // it empty and the batch Done.
+                        var failedJobIds = jobIds.Where(x => !(bool)x["Success"]).Select(x => (long)x["JobId"]).ToList();
                         try
                         {
                             // Open the connection and start a transaction
@@ -241,11 +240,13 @@ namespace SuperbugV2.Factory
                                             await transaction.CommitAsync();
 
                                             Console.WriteLine("MessageQueues status updated to 'Failed' and RetryCount incremented.");
-                                            await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {messageQueueVMs}");
-                                            // Only the first job in the batch is reported as
-                                            // Failed here, with RetryCount 1. Other failed jobs
-                                            // keep whatever status their helper last sent.
-                                            bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(firstJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messageQueueVMs}", 1);
+                                            await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {JsonConvert.SerializeObject(messageQueueVMs)}");
+                                            // Each failed job in the batch is reported as Failed
+                                            // here, with RetryCount 1.
+                                            foreach (var failedJobId in failedJobIds)
+                                            {
+                                                bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {JsonConvert.SerializeObject(messageQueueVMs)}", 1);
+                                            }
                                         }
                                     }
                                 }
@@ -326,9 +327,8 @@ namespace SuperbugV2.Factory
                             // column.
                             string now = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
                             string updateQuery = "";
-                            // Deleting a row that does not exist leaves updateQuery empty.
-                            // Executing an empty command string may throw, which then counts as a
-                            // failure and triggers a retry.
+                            // Deleting a row that does not exist leaves updateQuery empty. Nothing
+                            // is then executed, and the threshold counts as done.
                             if (thres.Action == "Delete")
                             {
                                 if (existThreshold)
@@ -398,7 +398,7 @@ namespace SuperbugV2.Factory
                                             cmdUpdate.Parameters.AddWithValue("@Now", now);
                                             cmdUpdate.Parameters.AddWithValue("@CompanyId", thres.CompanyId);
                                             cmdUpdate.Parameters.AddWithValue("@IncludeInReporting", thres.IncludeInReporting);
-                                            await cmdUpdate.ExecuteNonQueryAsync();
+                                            if (updateQuery != "") await cmdUpdate.ExecuteNonQueryAsync();
                                             await transactionUpdate.CommitAsync();
                                             Console.WriteLine("Successfully update entity threshold");
                                             thresSuccess = true;
@@ -471,9 +471,9 @@ namespace SuperbugV2.Factory
         }
         /// <summary>
         /// Adds or removes the job's entity in an existing data-scaling rule for the metric
-        /// (RuleType 1253), or creates a rule through the API when none matches. The loop breaks
-        /// after the first threshold that finishes, successfully or finally, so later thresholds in
-        /// the list are handled only while earlier ones keep failing.
+        /// (RuleType 1253), or creates a rule through the API when none matches. Every threshold is
+        /// handled in turn; a failed one ends the attempt, and the next attempt starts again from
+        /// the first.
         /// </summary>
         public async Task<List<Dictionary<string, object>>> ProcessScalingRuleQueuesInBulkAsync(List<ScalingThresholdInfoVM> thresholdList, List<Dictionary<string, object>> jobIds)
         {
@@ -502,6 +502,7 @@ namespace SuperbugV2.Factory
                         AND CompanyId = @CompanyId
                         AND Params LIKE @Metric
                         ORDER BY CreatedUtcDateTime ASC";
+                    bool queryFailed = false;
                     try
                     {
                         using (var conn = new SqlConnection(_settings.ConnectionStrings.RccpDB))
@@ -560,6 +561,7 @@ namespace SuperbugV2.Factory
                         string exMsg = $"Error Query Rules ProcessScalingRuleQueuesInBulkAsync JobConfigurationSyncInfo Data: {ex}";
                         Console.WriteLine(exMsg);
                         await _logger.LogErrorAsync("Query Rules ProcessScalingRuleQueuesInBulkAsync JobConfigurationSyncInfo Data", ex.Message);
+                        queryFailed = true;
                         finalSuccess = false;
                         updateJobStatus = ConfigurationJobStatusEnum.Failed.ToString();
                         retryCount = retryCount + 1;
@@ -695,11 +697,12 @@ namespace SuperbugV2.Factory
                             }
                         }
                     }
-                    else
+                    else if (!queryFailed)
                     {
                         // No matching rule exists, so a new rule is built with the metric as its
                         // name, a cron condition from the threshold, and this entity as its only
-                        // id.
+                        // id. A Disable job has nothing to remove and creates none. After a failed
+                        // rules query no rule is created; the threshold fails and is retried.
                         string metric = thres.Data.Metric;
                         var actionParams = new
                         {
@@ -739,7 +742,7 @@ namespace SuperbugV2.Factory
                         };
                         // CreateScalingRule sends its own Failed status on error; the caller still
                         // increments retryCount here, so each failed creation counts once.
-                        finalSuccess = await CreateScalingRule(createRuleVM, thres.JobId, retryCount);
+                        finalSuccess = thres.Action == "Disable" || await CreateScalingRule(createRuleVM, thres.JobId, retryCount);
                         if (!finalSuccess)
                         {
                             retryCount = retryCount + 1;
@@ -747,8 +750,9 @@ namespace SuperbugV2.Factory
                     }
                     if (finalSuccess)
                     {
-                        // Reached on success from either the update or the create path; the break
-                        // ends this job after the first threshold that succeeds.
+                        // Reached on success from either the update or the create path; the next
+                        // threshold is handled in turn, and the job ends Completed after the last.
+                        if (thres != thresholdList.Last()) continue;
                         finalSuccess = true;
                         updateJobStatus = ConfigurationJobStatusEnum.Completed.ToString();
                         bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, errorMsg, retryCount);
@@ -763,6 +767,8 @@ namespace SuperbugV2.Factory
                             int delaySeconds = RetryAutoRecoveryAsync(retryCount);
                             Console.WriteLine($"Retry attempt {retryCount}, waiting {delaySeconds} seconds...");
                             await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
+                            // The next attempt starts again from the first threshold.
+                            break;
                         }
                         else
                         {

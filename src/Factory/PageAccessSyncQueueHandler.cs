@@ -46,8 +46,8 @@ namespace SuperbugV2.Factory
             await Task.CompletedTask;
         }
         /// <summary>
-        /// Only the first message's Details is deserialized, yet every message in the list gets the
-        /// final status. A batch is therefore assumed to carry one job list.
+        /// The jobs in every message's Details are run, and every message in the list gets the
+        /// final status of the whole batch.
         /// </summary>
         public async Task ProcessQueuesInBulkAsync(List<MessageQueueVM> messageQueueVMs)
         {
@@ -57,17 +57,17 @@ namespace SuperbugV2.Factory
                 Console.WriteLine("No messages to process.");
                 return;
             }
-            string messageData = messageQueueVMs.Select(x => x.Details).FirstOrDefault();
-            // The empty string is replaced by the configured server GUID once a first message with
-            // details is found. When Details is null, nothing further runs and no message status
-            // changes.
+            var messageDatas = messageQueueVMs.Select(x => x.Details).Where(x => x != null).ToList();
+            // The empty string is replaced by the configured server GUID once a message with
+            // details is found. When every Details is null, nothing further runs and no message
+            // status changes.
             string serverGuid = "";
             List<PageAccessJobVM> pageAccessJobVMs = new List<PageAccessJobVM>();
             bool success = false;
-            if (messageData != null)
+            if (messageDatas.Any())
             {
                 serverGuid = _settings.ServerGuid;
-                pageAccessJobVMs = JsonConvert.DeserializeObject<List<PageAccessJobVM>>(messageData);
+                pageAccessJobVMs = messageDatas.SelectMany(x => JsonConvert.DeserializeObject<List<PageAccessJobVM>>(x) ?? new List<PageAccessJobVM>()).ToList();
                 // One list collects a JobId/Success entry from every handler call for every job in
                 // the batch. Each handler appends to the list and hands the same list back.
                 List<Dictionary<string, object>> jobIds = new List<Dictionary<string, object>>();
@@ -153,10 +153,10 @@ namespace SuperbugV2.Factory
                                 return false;
                             });
                         }
-                        // This throws when the list is empty, for example when every payload list
-                        // was empty or no change key matched. The throw happens outside the try
-                        // below, so the messages then keep their current status.
-                        var firstJobId = (long)jobIds[0]["JobId"];
+                        // The jobs that failed, reported below when the batch fails. The list is
+                        // empty when every payload list was empty or no change key matched, and
+                        // the batch is then Done.
+                        var failedJobIds = jobIds.Where(x => !(bool)x["Success"]).Select(x => (long)x["JobId"]).Distinct().ToList();
 
                         try
                         {
@@ -232,13 +232,12 @@ namespace SuperbugV2.Factory
                                     await transaction.CommitAsync();
                                     Console.WriteLine("MessageQueues status updated to 'Failed' and RetryCount incremented.");
 
-                                    // Interpolating the list writes its type name, not its
-                                    // contents. Only the success path above serializes the
-                                    // messages.
-                                    await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {messageQueueVMs}");
-                                    // The failure is reported against the first job of the batch
-                                    // only, even when a later job is the one that failed.
-                                    bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(firstJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messageQueueVMs}", 1);
+                                    await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {JsonConvert.SerializeObject(messageQueueVMs)}");
+                                    // The failure is reported against each job that failed.
+                                    foreach (var failedJobId in failedJobIds)
+                                    {
+                                        bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {JsonConvert.SerializeObject(messageQueueVMs)}", 1);
+                                    }
                                 }
                             }
                         }

@@ -199,8 +199,7 @@ namespace SuperbugV2.Factory
 
                             await transaction.CommitAsync();
                             Console.WriteLine("MessageQueues status updated to 'Failed' and RetryCount incremented.");
-                            // Interpolating the list prints only its type name, not message ids.
-                            await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {messageQueueVMs}");
+                            await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {JsonConvert.SerializeObject(messageQueueVMs)}");
                         }
 
 

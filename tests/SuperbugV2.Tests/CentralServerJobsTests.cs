@@ -45,22 +45,32 @@ namespace SuperbugV2.Tests
             Env.Clear("TelvodexExternal.MessageQueues", "threshold.entity_threshold");
             Env.Exec(@"INSERT INTO threshold.entity_threshold (EntityType, EntityId, ThresholdId, Value, Value2, LastUpdatedUtcDateTime, CompanyId, IncludeInReporting)
                        VALUES ('Site', '10', @p0, '1', '2', UTC_TIMESTAMP(), 7, 1), ('Site', '10', @p1, '3', NULL, UTC_TIMESTAMP(), 7, 1)", T2, T3);
-            long create = Env.NewId(), update = Env.NewId(), delete = Env.NewId();
+            long create = Env.NewId(), update = Env.NewId(), delete = Env.NewId(), deleteMissing = Env.NewId();
             int row = Env.Enqueue("JobConfigurationSyncInfo", new[]
             {
                 Env.Job(create, "ScalingThreshold", "Create", 7, "10", new[] { new { ThresholdId = T1, Value = "5", Value2 = "6" } }),
                 Env.Job(update, "ScalingThreshold", "Update", 7, "10", new[] { new { ThresholdId = T2, Value = "7", Value2 = "8" } }),
-                Env.Job(delete, "ScalingThreshold", "Delete", 7, "10", new[] { new { ThresholdId = T3, Value = "0" } })
+                Env.Job(delete, "ScalingThreshold", "Delete", 7, "10", new[] { new { ThresholdId = T3, Value = "0" } }),
+                Env.Job(deleteMissing, "ScalingThreshold", "Delete", 7, "11", new[] { new { ThresholdId = T3, Value = "0" } })
             });
+            int noJobs = Env.Enqueue("JobConfigurationSyncInfo", "[]");
             int mark = Env.RequestMark();
 
             await Env.Run<QueueDriver>();
 
             var stored = Env.Rows("SELECT ThresholdId, Value, Value2, CompanyId FROM threshold.entity_threshold WHERE EntityType = 'Site' AND EntityId = '10' ORDER BY ThresholdId");
             Assert.Equal(new[] { $"{T1} 5 6 7", $"{T2} 7 8 7" }, stored.Select(r => $"{r["ThresholdId"]} {r["Value"]} {r["Value2"]} {r["CompanyId"]}"));
-            foreach (var id in new[] { create, update, delete })
+            foreach (var id in new[] { create, update, delete, deleteMissing })
                 Assert.Equal(new[] { "Triggered", "Completed" }, Env.Statuses(mark, id));
             Assert.Equal("Done", Env.QueueRow(row)["Status"]);
+            Assert.Equal("Done", Env.QueueRow(noJobs)["Status"]);
+
+            // A batch of two rows applies the jobs of both.
+            await Env.RunBatch("JobConfigurationSyncInfo",
+                new[] { Env.Job(Env.NewId(), "ScalingThreshold", "Create", 7, "20", new[] { new { ThresholdId = T1, Value = "1" } }) },
+                new[] { Env.Job(Env.NewId(), "ScalingThreshold", "Create", 7, "21", new[] { new { ThresholdId = T1, Value = "2" } }) });
+            Assert.Equal(new[] { "20 1", "21 2" }, Env.Rows("SELECT EntityId, Value FROM threshold.entity_threshold WHERE EntityId IN ('20', '21') ORDER BY EntityId")
+                .Select(r => $"{r["EntityId"]} {r["Value"]}"));
         }
 
         [Fact]
@@ -125,13 +135,18 @@ namespace SuperbugV2.Tests
             Assert.True(await utility.CSCUpdateJobStatusAsync(known, "Triggered", null, null));
             Assert.False(await utility.CSCUpdateJobStatusAsync(Env.NewId(), "Triggered", null, null));
 
-            // Deleting a threshold that is not stored fails; with its last retry used, the job is
-            // PermanentlyFailed and the row Failed.
+            // A value longer than its column fails to write; with its last retry used, the job is
+            // PermanentlyFailed and the row Failed. The job before it stays Completed.
             Env.Clear("TelvodexExternal.MessageQueues", "threshold.entity_threshold");
-            long job = Env.NewId();
-            int row = Env.Enqueue("JobConfigurationSyncInfo", new[] { Env.Job(job, "ScalingThreshold", "Delete", 7, "10", new[] { new { ThresholdId = T1 } }, maxRetry: 1) });
+            long completed = Env.NewId(), job = Env.NewId();
+            int row = Env.Enqueue("JobConfigurationSyncInfo", new[]
+            {
+                Env.Job(completed, "ScalingThreshold", "Create", 7, "10", new[] { new { ThresholdId = T1, Value = "1" } }),
+                Env.Job(job, "ScalingThreshold", "Create", 7, "10", new[] { new { ThresholdId = T2, Value = new string('9', 101) } }, maxRetry: 1)
+            });
             int mark = Env.RequestMark();
             await Env.Run<QueueDriver>();
+            Assert.Equal(new[] { "Triggered", "Completed" }, Env.Statuses(mark, completed));
             Assert.Equal(new[] { "Triggered", "Failed", "Failed", "PermanentlyFailed", "Failed" }, Env.Statuses(mark, job));
             Assert.Equal("Failed", Env.QueueRow(row)["Status"]);
             Assert.Equal(1, Env.QueueRow(row)["RetryCount"]);

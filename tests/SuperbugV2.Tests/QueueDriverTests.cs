@@ -27,7 +27,7 @@ namespace SuperbugV2.Tests
         {
             Env.Clear("TelvodexExternal.MessageQueues");
             var companies = new[] { new { ID = 1, Name = "Acme" } };
-            int throws = Env.Enqueue("JobConfigurationSyncInfo", "[]");
+            int throws = Env.Enqueue("JobConfigurationSyncInfo", "not json");
             int retried = Env.Enqueue("CompanySyncInfo", companies);
             int exhausted = Env.Enqueue("CompanySyncInfo", companies);
             Env.Exec("UPDATE TelvodexExternal.MessageQueues SET Status = 'Failed', RetryCount = 2 WHERE Id = @p0", retried);

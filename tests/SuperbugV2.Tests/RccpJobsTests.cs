@@ -116,12 +116,15 @@ namespace SuperbugV2.Tests
             Env.Exec(@"INSERT INTO rccp.Rules (ID, Name, RuleType, Params, IsActive, CompanyId, CreatedUtcDateTime)
                        VALUES (1, 'GroupCounting', 1253, @p0, 1, 7, UTC_TIMESTAMP()), (2, 'VisitDuration', 1253, @p1, 1, 7, UTC_TIMESTAMP())",
                 RuleParams("GroupCounting", "1", "2"), RuleParams("VisitDuration", "1", "4"));
-            long enable = Env.NewId(), disable = Env.NewId(), create = Env.NewId();
+            long enable = Env.NewId(), disable = Env.NewId(), create = Env.NewId(), disableWithoutRule = Env.NewId();
+            // The Enable job names two metrics, so both rules get the entity; a Disable job whose
+            // metric has no rule creates none.
             int row = Env.Enqueue("JobConfigurationSyncInfo", new[]
             {
-                Env.Job(enable, "ScalingThreshold", "Enable", 7, "3", new[] { new { Metric = "GroupCounting" } }),
+                Env.Job(enable, "ScalingThreshold", "Enable", 7, "3", new[] { new { Metric = "GroupCounting" }, new { Metric = "VisitDuration" } }),
                 Env.Job(disable, "ScalingThreshold", "Disable", 7, "1", new[] { new { Metric = "VisitDuration" } }),
-                Env.Job(create, "ScalingThreshold", "Enable", 8, "5", new[] { new { Metric = "UniqueVisitor", Cron = "0 0 * * *" } })
+                Env.Job(create, "ScalingThreshold", "Enable", 8, "5", new[] { new { Metric = "UniqueVisitor", Cron = "0 0 * * *" } }),
+                Env.Job(disableWithoutRule, "ScalingThreshold", "Disable", 9, "5", new[] { new { Metric = "UniqueVisitor" } })
             });
             int mark = Env.RequestMark();
 
@@ -131,14 +134,14 @@ namespace SuperbugV2.Tests
             Assert.Equal(new[] { "1", "2", "3" }, added["action"]["entityIds"].Values<string>());
             Assert.Equal(JObject.Parse(RuleParams("GroupCounting"))["condition"], added["condition"]);
             Assert.Equal(new[] { "condition", "action", "repeat", "failure" }, added.Properties().Select(p => p.Name));
-            Assert.Equal(new[] { "4" }, RuleParamsOf(2)["action"]["entityIds"].Values<string>());
+            Assert.Equal(new[] { "4", "3" }, RuleParamsOf(2)["action"]["entityIds"].Values<string>());
             var created = Env.Bodies(mark, "/api/v2/RuleEngine/Rule").Single();
             Assert.Equal(8, (long)created["CompanyId"]);
             Assert.Equal(1253, (int)created["RuleType"]);
             Assert.Equal(new[] { "UniqueVisitor" }, created["Params"]["action"]["metrics"].Values<string>());
             Assert.Equal(new[] { "5" }, created["Params"]["action"]["entityIds"].Values<string>());
             Assert.Equal("0 0 * * *", (string)created["Params"]["condition"]["value"]);
-            foreach (var id in new[] { enable, disable, create })
+            foreach (var id in new[] { enable, disable, create, disableWithoutRule })
                 Assert.Equal("Completed", Env.Statuses(mark, id).Last());
             Assert.Equal("Done", Env.QueueRow(row)["Status"]);
         }
@@ -152,6 +155,7 @@ namespace SuperbugV2.Tests
             Env.Exec("INSERT INTO rccp.CompanyAccessibleAppPages (CompanyId, PageId, AppType, IsDefaultPage) VALUES (7, 'reports', 3, 1)");
             Env.Exec("INSERT INTO rccp.CompanyFiles (CompanyId, FileId) VALUES (7, 'file-old')");
             long enable = Env.NewId(), disable = Env.NewId();
+            int nothingToDo = Env.Enqueue("PageAccessSyncInfo", new[] { Env.Job(Env.NewId(), "PageAccess", "Enable", 7, "10", Array.Empty<object>()) });
             int row = Env.Enqueue("PageAccessSyncInfo", new[]
             {
                 Env.Job(enable, "PageAccess", "Enable", 7, "10", new[]
@@ -174,6 +178,13 @@ namespace SuperbugV2.Tests
             Assert.Contains("Completed", Env.Statuses(mark, enable));
             Assert.Contains("Completed", Env.Statuses(mark, disable));
             Assert.Equal("Done", Env.QueueRow(row)["Status"]);
+            Assert.Equal("Done", Env.QueueRow(nothingToDo)["Status"]);
+
+            // A batch of two rows applies the jobs of both.
+            await Env.RunBatch("PageAccessSyncInfo",
+                new[] { Env.Job(Env.NewId(), "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { "file-a" }) }) },
+                new[] { Env.Job(Env.NewId(), "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { "file-b" }) }) });
+            Assert.Equal(new[] { "file-a", "file-b", "file-new" }, Env.Rows("SELECT FileId FROM rccp.CompanyFiles WHERE CompanyId = 7 ORDER BY FileId").Select(r => r["FileId"]));
         }
 
         [Fact]
@@ -200,17 +211,35 @@ namespace SuperbugV2.Tests
             Assert.Equal("Completed", Env.Statuses(mark, links).Last());
 
             // A file id longer than the column fails to insert; with its one retry used, the job
-            // is PermanentlyFailed and the row Failed with RetryCount + 1.
+            // is PermanentlyFailed and the row Failed with RetryCount + 1. The job before it stays
+            // Completed.
             Env.Clear("TelvodexExternal.MessageQueues");
-            long failing = Env.NewId();
-            int row = Env.Enqueue("PageAccessSyncInfo", new[] { Env.Job(failing, "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { new string('x', 101) }) }, maxRetry: 1) });
+            long completed = Env.NewId(), failing = Env.NewId();
+            int row = Env.Enqueue("PageAccessSyncInfo", new[]
+            {
+                Env.Job(completed, "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { "file-2" }) }),
+                Env.Job(failing, "PageAccess", "Enable", 7, "10", new[] { Change("CompanyFile", new[] { new string('x', 101) }) }, maxRetry: 1)
+            });
             mark = Env.RequestMark();
 
             await Env.Run<QueueDriver>();
 
+            Assert.Equal(new[] { "Triggered", "Completed" }, Env.Statuses(mark, completed));
             Assert.Equal(new[] { "Triggered", "Failed", "Failed", "PermanentlyFailed", "Failed" }, Env.Statuses(mark, failing));
             Assert.Equal("Failed", Env.QueueRow(row)["Status"]);
             Assert.Equal(1, Env.QueueRow(row)["RetryCount"]);
+
+            // When the rules query fails, no rule is created; with its one retry used, the job is
+            // PermanentlyFailed.
+            Env.Clear("TelvodexExternal.MessageQueues");
+            long unread = Env.NewId();
+            Env.Enqueue("JobConfigurationSyncInfo", new[] { Env.Job(unread, "ScalingThreshold", "Enable", 7, "3", new[] { new { Metric = "GroupCounting" } }, maxRetry: 1) });
+            mark = Env.RequestMark();
+            Env.Exec("RENAME TABLE rccp.Rules TO rccp.RulesOff");
+            try { await Env.Run<QueueDriver>(); }
+            finally { Env.Exec("RENAME TABLE rccp.RulesOff TO rccp.Rules"); }
+            Assert.Empty(Env.Requests(mark, "/api/v2/RuleEngine/Rule"));
+            Assert.Contains("PermanentlyFailed", Env.Statuses(mark, unread));
         }
     }
 }
