@@ -240,12 +240,13 @@ namespace SuperbugV2.Factory
                                             await transaction.CommitAsync();
 
                                             Console.WriteLine("MessageQueues status updated to 'Failed' and RetryCount incremented.");
-                                            await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {JsonConvert.SerializeObject(messageQueueVMs)}");
+                                            string messages = JsonConvert.SerializeObject(messageQueueVMs);
+                                            await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {messages}");
                                             // Each failed job in the batch is reported as Failed
                                             // here, with RetryCount 1.
                                             foreach (var failedJobId in failedJobIds)
                                             {
-                                                bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {JsonConvert.SerializeObject(messageQueueVMs)}", 1);
+                                                bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messages}", 1);
                                             }
                                         }
                                     }

@@ -232,11 +232,12 @@ namespace SuperbugV2.Factory
                                     await transaction.CommitAsync();
                                     Console.WriteLine("MessageQueues status updated to 'Failed' and RetryCount incremented.");
 
-                                    await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {JsonConvert.SerializeObject(messageQueueVMs)}");
+                                    string messages = JsonConvert.SerializeObject(messageQueueVMs);
+                                    await _logger.LogErrorAsync("ProcessQueuesInBulkAsync", $"Error processing message queue: {messages}");
                                     // The failure is reported against each job that failed.
                                     foreach (var failedJobId in failedJobIds)
                                     {
-                                        bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {JsonConvert.SerializeObject(messageQueueVMs)}", 1);
+                                        bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messages}", 1);
                                     }
                                 }
                             }
