@@ -18,7 +18,7 @@ namespace SuperbugV2.Scheduler
         /// Starts the Quartz scheduler and schedules the queue job and the seven drivers to first
         /// run 10 s from now, then repeat forever, each at its configured interval in seconds.
         /// </summary>
-        public async Task Start(AppSettings appSettings1)
+        public async Task Start(AppSettings appSettings)
         {
             var schedulerFactory = new StdSchedulerFactory();
             var scheduler = await schedulerFactory.GetScheduler();
@@ -50,7 +50,7 @@ namespace SuperbugV2.Scheduler
                 .StartAt(DateTimeOffset.Now.AddSeconds(10))
                 .WithSimpleSchedule(x =>
                 {
-                    x.WithIntervalInSeconds(appSettings1.QuartzTime.QueueDriverJob)
+                    x.WithIntervalInSeconds(appSettings.QuartzTime.QueueDriverJob)
                      .RepeatForever();
                 })
                 .Build();
@@ -60,13 +60,13 @@ namespace SuperbugV2.Scheduler
             await scheduler.ScheduleJob(queueDriverJobDetail, queueDriverTrigger);
 
             // Each driver is scheduled the same way, at its own interval.
-            await ScheduleDriver<CompanySyncInfoDriver>(scheduler, appSettings1.QuartzTime.CompanySyncInfoDriverJob);
-            await ScheduleDriver<BranchSyncInfoDriver>(scheduler, appSettings1.QuartzTime.BranchSyncInfoDriverJob);
-            await ScheduleDriver<ConnectedSensorSyncInfoDriver>(scheduler, appSettings1.QuartzTime.ConnectedSensorSyncInfoDriverJob);
-            await ScheduleDriver<DeviceActivationSyncInfoDriver>(scheduler, appSettings1.QuartzTime.DeviceActivationSyncInfoDriverJob);
-            await ScheduleDriver<JobConfigurationSyncInfoDriver>(scheduler, appSettings1.QuartzTime.JobConfigurationSyncInfoDriverJob);
-            await ScheduleDriver<CentralJobConfigurationSyncInfoDriver>(scheduler, appSettings1.QuartzTime.CentralJobConfigurationSyncInfoDriverJob);
-            await ScheduleDriver<SuperbugVersioningSyncInfoDriver>(scheduler, appSettings1.QuartzTime.SuperbugVersioningSyncInfoDriverJob);
+            await ScheduleDriver<CompanySyncInfoDriver>(scheduler, appSettings.QuartzTime.CompanySyncInfoDriverJob);
+            await ScheduleDriver<BranchSyncInfoDriver>(scheduler, appSettings.QuartzTime.BranchSyncInfoDriverJob);
+            await ScheduleDriver<ConnectedSensorSyncInfoDriver>(scheduler, appSettings.QuartzTime.ConnectedSensorSyncInfoDriverJob);
+            await ScheduleDriver<DeviceActivationSyncInfoDriver>(scheduler, appSettings.QuartzTime.DeviceActivationSyncInfoDriverJob);
+            await ScheduleDriver<JobConfigurationSyncInfoDriver>(scheduler, appSettings.QuartzTime.JobConfigurationSyncInfoDriverJob);
+            await ScheduleDriver<CentralJobConfigurationSyncInfoDriver>(scheduler, appSettings.QuartzTime.CentralJobConfigurationSyncInfoDriverJob);
+            await ScheduleDriver<SuperbugVersioningSyncInfoDriver>(scheduler, appSettings.QuartzTime.SuperbugVersioningSyncInfoDriverJob);
         }
 
         /// <summary>
