@@ -275,14 +275,14 @@ namespace SuperbugV2.Driver
                     ";
                     using var cmd = new MySqlCommand(getRulesSql, conn);
 
-                    using var readerSiteIds = await cmd.ExecuteReaderAsync();
-                    while (await readerSiteIds.ReadAsync())
+                    using var reader = await cmd.ExecuteReaderAsync();
+                    while (await reader.ReadAsync())
                     {
                         var row = new Dictionary<string, object?>();
-                        for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                        for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            string columnName = readerSiteIds.GetName(i);
-                            object? value = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                            string columnName = reader.GetName(i);
+                            object? value = reader.IsDBNull(i) ? null : reader.GetValue(i);
                             row[columnName] = value;
                         }
                         // A row with no metric name gives no rule, but it is still logged with the
@@ -302,7 +302,7 @@ namespace SuperbugV2.Driver
                     }
                     /* Copy result into class to save for further step */
                     Console.WriteLine("📌 Query RCCP Rules: " + rulesEntityIds.ToString());
-                    readerSiteIds.Close();
+                    reader.Close();
 
                     await _logger.LogSuccessAsync(
                         "Success query list of entityIds from RCCP Rules",
@@ -595,14 +595,14 @@ namespace SuperbugV2.Driver
                 if (parameters != null)
                     cmd.Parameters.AddRange(parameters.ToArray());
 
-                using var readerSiteIds = await cmd.ExecuteReaderAsync();
-                while (await readerSiteIds.ReadAsync())
+                using var reader = await cmd.ExecuteReaderAsync();
+                while (await reader.ReadAsync())
                 {
                     var row = new Dictionary<string, object?>();
-                    for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                    for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        string columnName = readerSiteIds.GetName(i);
-                        object? value = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                        string columnName = reader.GetName(i);
+                        object? value = reader.IsDBNull(i) ? null : reader.GetValue(i);
                         row[columnName] = value;
                     }
                     // Rows without an Id are left out of the result but are still included in the
@@ -624,7 +624,7 @@ namespace SuperbugV2.Driver
                     entityThresholdStr.Add(row);
 
                 }
-                readerSiteIds.Close();
+                reader.Close();
 
                 await _logger.LogSuccessAsync(
                     "Success query list of entity threshold from clientMariaDB",

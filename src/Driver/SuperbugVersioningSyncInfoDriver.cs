@@ -194,18 +194,18 @@ namespace SuperbugV2.Driver
                     {
                         cmd.Parameters.Add("@Status", MySqlDbType.VarChar);
                         cmd.Parameters["@Status"].Value = "New";
-                        using var readerSiteIds = await cmd.ExecuteReaderAsync();
-                        while (await readerSiteIds.ReadAsync())
+                        using var reader = await cmd.ExecuteReaderAsync();
+                        while (await reader.ReadAsync())
                         {
                             // Directly read each column
                             var row = new Dictionary<string, object?>();
 
-                            for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                            for (int i = 0; i < reader.FieldCount; i++)
                             {
-                                string columnName = readerSiteIds.GetName(i);
+                                string columnName = reader.GetName(i);
                                 // DBNull becomes null, so later ?.ToString() calls yield null
                                 // rather than an empty string.
-                                object? value = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                object? value = reader.IsDBNull(i) ? null : reader.GetValue(i);
 
                                 row[columnName] = value;
                             }
@@ -226,7 +226,7 @@ namespace SuperbugV2.Driver
                         }
                         // The reader must be closed before the logger or any other command could
                         // use this connection.
-                        readerSiteIds.Close();
+                        reader.Close();
 
                         if (MessageQueueVm.Count > 0)
                         {
@@ -312,16 +312,16 @@ namespace SuperbugV2.Driver
                                 LIMIT 1;";
                     using (MySqlCommand cmd = new MySqlCommand(queryTempPop1, conn, transaction))
                     {
-                        using var readerSiteIds = await cmd.ExecuteReaderAsync();
-                        while (await readerSiteIds.ReadAsync())
+                        using var reader = await cmd.ExecuteReaderAsync();
+                        while (await reader.ReadAsync())
                         {
                             // Directly read each column
                             var row = new Dictionary<string, object?>();
 
-                            for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                            for (int i = 0; i < reader.FieldCount; i++)
                             {
-                                string columnName = readerSiteIds.GetName(i);
-                                object? value = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                string columnName = reader.GetName(i);
+                                object? value = reader.IsDBNull(i) ? null : reader.GetValue(i);
 
                                 row[columnName] = value;
                             }
@@ -336,7 +336,7 @@ namespace SuperbugV2.Driver
                                 });
                             }
                         }
-                        readerSiteIds.Close();
+                        reader.Close();
 
                         if (SuperbugVersionVm.Count > 0)
                         {                        

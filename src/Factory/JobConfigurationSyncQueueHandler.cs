@@ -302,15 +302,15 @@ namespace SuperbugV2.Factory
                         cmd.Parameters.AddWithValue("@EntityType", thres.EntityType);
                         cmd.Parameters.AddWithValue("@EntityId", thres.EntityId);
                         cmd.Parameters.AddWithValue("@ThresholdId", thres.Data.ThresholdId);
-                        using (var readerSiteIds = await cmd.ExecuteReaderAsync())
+                        using (var reader = await cmd.ExecuteReaderAsync())
                         {
-                            while (await readerSiteIds.ReadAsync())
+                            while (await reader.ReadAsync())
                             {
                                 var readThreshold = new Dictionary<string, dynamic>();
-                                for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                                for (int i = 0; i < reader.FieldCount; i++)
                                 {
-                                    string columnName = readerSiteIds.GetName(i);
-                                    object value = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                    string columnName = reader.GetName(i);
+                                    object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
                                     readThreshold[columnName] = value;
                                 }
                                 // Existence is decided by a non-null Id column in the newest
@@ -320,7 +320,7 @@ namespace SuperbugV2.Factory
                                     existThreshold = true;
                                 }
                             }
-                            await readerSiteIds.CloseAsync();
+                            await reader.CloseAsync();
 
                             bool thresSuccess = false;
                             // The timestamp is formatted as text with milliseconds and is bound as
@@ -515,15 +515,15 @@ namespace SuperbugV2.Factory
                             // it also act as wildcards.
                             cmd.Parameters.AddWithValue("@Metric", $"%{thres.Data.Metric}%");
 
-                            using (var readerSiteIds = await cmd.ExecuteReaderAsync())
+                            using (var reader = await cmd.ExecuteReaderAsync())
                             {
-                                while (await readerSiteIds.ReadAsync())
+                                while (await reader.ReadAsync())
                                 {
                                     var readThreshold = new Dictionary<string, dynamic>();
-                                    for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                                    for (int i = 0; i < reader.FieldCount; i++)
                                     {
-                                        string columnName = readerSiteIds.GetName(i);
-                                        object value = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                        string columnName = reader.GetName(i);
+                                        object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
                                         readThreshold[columnName] = value;
                                     }
                                     // The rule row is mapped by column name; a missing column or
@@ -532,28 +532,28 @@ namespace SuperbugV2.Factory
                                     // error is handled by the catch below as a failed query.
                                     existingMetricRules.Add(new Rules
                                     {
-                                        Id = readerSiteIds.GetInt64(readerSiteIds.GetOrdinal("ID")),
-                                        Name = readerSiteIds["Name"] as string,
-                                        RuleType = readerSiteIds.GetInt32(readerSiteIds.GetOrdinal("RuleType")),
-                                        Params = readerSiteIds["Params"] as string,
-                                        IsActive = readerSiteIds.GetBoolean(readerSiteIds.GetOrdinal("IsActive")),
-                                        CompanyId = readerSiteIds.GetInt64(readerSiteIds.GetOrdinal("CompanyId")),
-                                        MetaData = readerSiteIds["MetaData"] as string,
-                                        CreatedUtcDateTime = readerSiteIds.GetDateTime(readerSiteIds.GetOrdinal("CreatedUtcDateTime")),
-                                        CreatedByUserEmail = readerSiteIds["CreatedByUserEmail"] as string,
-                                        Status = readerSiteIds["Status"] as string,
-                                        Application = readerSiteIds["Application"] as string,
-                                        EntityType = readerSiteIds["EntityType"] as string,
-                                        EntityId = readerSiteIds["EntityId"] as string,
-                                        StatusLastUpdatedUtcDateTime = readerSiteIds.IsDBNull(readerSiteIds.GetOrdinal("StatusLastUpdatedUtcDateTime")) ? (DateTime?)null : readerSiteIds.GetDateTime(readerSiteIds.GetOrdinal("StatusLastUpdatedUtcDateTime")),
-                                        HealthCheckStatus = readerSiteIds["HealthCheckStatus"] as string,
-                                        HealthCheckStatusLastUpdatedUtcDateTime = readerSiteIds.IsDBNull(readerSiteIds.GetOrdinal("HealthCheckStatusLastUpdatedUtcDateTime")) ? (DateTime?)null : readerSiteIds.GetDateTime(readerSiteIds.GetOrdinal("HealthCheckStatusLastUpdatedUtcDateTime")),
-                                        LastUpdatedUtcDateTime = readerSiteIds.IsDBNull(readerSiteIds.GetOrdinal("LastUpdatedUtcDateTime")) ? (DateTime?)null : readerSiteIds.GetDateTime(readerSiteIds.GetOrdinal("LastUpdatedUtcDateTime")),
-                                        Version = readerSiteIds["Version"] as string
+                                        Id = reader.GetInt64(reader.GetOrdinal("ID")),
+                                        Name = reader["Name"] as string,
+                                        RuleType = reader.GetInt32(reader.GetOrdinal("RuleType")),
+                                        Params = reader["Params"] as string,
+                                        IsActive = reader.GetBoolean(reader.GetOrdinal("IsActive")),
+                                        CompanyId = reader.GetInt64(reader.GetOrdinal("CompanyId")),
+                                        MetaData = reader["MetaData"] as string,
+                                        CreatedUtcDateTime = reader.GetDateTime(reader.GetOrdinal("CreatedUtcDateTime")),
+                                        CreatedByUserEmail = reader["CreatedByUserEmail"] as string,
+                                        Status = reader["Status"] as string,
+                                        Application = reader["Application"] as string,
+                                        EntityType = reader["EntityType"] as string,
+                                        EntityId = reader["EntityId"] as string,
+                                        StatusLastUpdatedUtcDateTime = reader.IsDBNull(reader.GetOrdinal("StatusLastUpdatedUtcDateTime")) ? (DateTime?)null : reader.GetDateTime(reader.GetOrdinal("StatusLastUpdatedUtcDateTime")),
+                                        HealthCheckStatus = reader["HealthCheckStatus"] as string,
+                                        HealthCheckStatusLastUpdatedUtcDateTime = reader.IsDBNull(reader.GetOrdinal("HealthCheckStatusLastUpdatedUtcDateTime")) ? (DateTime?)null : reader.GetDateTime(reader.GetOrdinal("HealthCheckStatusLastUpdatedUtcDateTime")),
+                                        LastUpdatedUtcDateTime = reader.IsDBNull(reader.GetOrdinal("LastUpdatedUtcDateTime")) ? (DateTime?)null : reader.GetDateTime(reader.GetOrdinal("LastUpdatedUtcDateTime")),
+                                        Version = reader["Version"] as string
                                     });
                                     existingScalingRules.Add(readThreshold);
                                 }
-                                await readerSiteIds.CloseAsync();
+                                await reader.CloseAsync();
                             }
                         }
                     }

@@ -295,16 +295,16 @@ namespace SuperbugV2.Factory
                             cmd.Parameters.AddWithValue("@EntityLicenceId", licence ?? "");
                             cmd.Parameters.AddWithValue("@EntityType", item.EntityType ?? "");
                             cmd.Parameters.AddWithValue("@EntityId", item.EntityId ?? "");
-                            using (SqlDataReader readerSiteIds = await cmd.ExecuteReaderAsync())
+                            using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                             {
-                                while (await readerSiteIds.ReadAsync())
+                                while (await reader.ReadAsync())
                                 {
                                     Dictionary<string, object?> details = new Dictionary<string, object?>();
 
-                                    for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                                    for (int i = 0; i < reader.FieldCount; i++)
                                     {
-                                        string columnName = readerSiteIds.GetName(i);
-                                        object? columnValue = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                        string columnName = reader.GetName(i);
+                                        object? columnValue = reader.IsDBNull(i) ? null : reader.GetValue(i);
                                         details[columnName] = columnValue;
                                     }
 
@@ -314,7 +314,7 @@ namespace SuperbugV2.Factory
                                     }
                                 }
 
-                                readerSiteIds.Close();
+                                reader.Close();
 
                                 bool accessSuccess = false;
                                 string updateQuery = "";
@@ -519,16 +519,16 @@ namespace SuperbugV2.Factory
                                 using (SqlCommand cmd = new SqlCommand(query, conn))
                                 {
                                     cmd.Parameters.AddWithValue("@PageId", pageId ?? "");
-                                    using (SqlDataReader readerSiteIds = await cmd.ExecuteReaderAsync())
+                                    using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                                     {
-                                        while (await readerSiteIds.ReadAsync())
+                                        while (await reader.ReadAsync())
                                         {
                                             Dictionary<string, object?> details = new Dictionary<string, object?>();
 
-                                            for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                                            for (int i = 0; i < reader.FieldCount; i++)
                                             {
-                                                string columnName = readerSiteIds.GetName(i);
-                                                object? columnValue = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                                string columnName = reader.GetName(i);
+                                                object? columnValue = reader.IsDBNull(i) ? null : reader.GetValue(i);
                                                 details[columnName] = columnValue;
                                             }
 
@@ -538,7 +538,7 @@ namespace SuperbugV2.Factory
                                             }
                                         }
 
-                                        readerSiteIds.Close();
+                                        reader.Close();
 
                                         string updateQuery = "";
                                         if (item.Action == "Disable")
@@ -708,16 +708,16 @@ namespace SuperbugV2.Factory
                         using (SqlCommand cmd = new SqlCommand(query, conn))
                         {
                             cmd.Parameters.AddWithValue("@FileId", fileId ?? "");
-                            using (SqlDataReader readerSiteIds = await cmd.ExecuteReaderAsync())
+                            using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                             {
-                                while (await readerSiteIds.ReadAsync())
+                                while (await reader.ReadAsync())
                                 {
                                     Dictionary<string, object?> details = new Dictionary<string, object?>();
 
-                                    for (int i = 0; i < readerSiteIds.FieldCount; i++)
+                                    for (int i = 0; i < reader.FieldCount; i++)
                                     {
-                                        string columnName = readerSiteIds.GetName(i);
-                                        object? columnValue = readerSiteIds.IsDBNull(i) ? null : readerSiteIds.GetValue(i);
+                                        string columnName = reader.GetName(i);
+                                        object? columnValue = reader.IsDBNull(i) ? null : reader.GetValue(i);
                                         details[columnName] = columnValue;
                                     }
 
@@ -727,7 +727,7 @@ namespace SuperbugV2.Factory
                                     }
                                 }
 
-                                readerSiteIds.Close();
+                                reader.Close();
 
                                 bool accessSuccess = false;
                                 string updateQuery = "";
