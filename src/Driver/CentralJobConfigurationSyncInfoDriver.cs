@@ -583,7 +583,7 @@ namespace SuperbugV2.Driver
         /// </summary>
         private async Task<List<MariaEntityThresholdVM>> QueryEntityThreshold(string query, List<MariaEntityThresholdVM> entityThreshold, List<MySqlParameter>? parameters = null)
         {
-            var entityThresholdStr = new List<Dictionary<string, object>>();
+            var entityThresholdRows = new List<Dictionary<string, object>>();
 
             try
             {
@@ -621,14 +621,14 @@ namespace SuperbugV2.Driver
                             IncludeInReporting = Convert.ToInt32(row["IncludeInReporting"])
                         });
                     }
-                    entityThresholdStr.Add(row);
+                    entityThresholdRows.Add(row);
 
                 }
                 reader.Close();
 
                 await _logger.LogSuccessAsync(
                     "Success query list of entity threshold from clientMariaDB",
-                    JsonConvert.SerializeObject(entityThresholdStr)
+                    JsonConvert.SerializeObject(entityThresholdRows)
                 );
 
                 return entityThreshold;
@@ -706,9 +706,9 @@ namespace SuperbugV2.Driver
                 ))
                 .SelectMany(metric =>
                 {
-                    // Extract entityIds and thresholds for this metric
-                    var entityIds = metric.Key;
-                    var thresholds = metricToThresholds.ContainsKey(entityIds) ? metricToThresholds[entityIds] : new List<string>();
+                    // Extract the metric name and its thresholds
+                    var metricName = metric.Key;
+                    var thresholds = metricToThresholds.ContainsKey(metricName) ? metricToThresholds[metricName] : new List<string>();
 
                     return metric.Value.SelectMany(mr =>
                         mr.AreaIds // area

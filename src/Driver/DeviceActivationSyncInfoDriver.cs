@@ -132,7 +132,7 @@ namespace SuperbugV2.Driver
         /// </summary>
         private async Task<List<Dictionary<string, object>>> GetDeviceActivationAsync()
         {
-            var companies = new List<Dictionary<string, object>>();
+            var deviceActivation = new List<Dictionary<string, object>>();
 
             try
             {
@@ -159,7 +159,7 @@ namespace SuperbugV2.Driver
                         var colValue = reader.IsDBNull(i) ? null : reader.GetValue(i);
                         row[colName] = colValue;
                     }
-                    companies.Add(row);
+                    deviceActivation.Add(row);
                 }
             }
             catch (Exception ex)
@@ -168,7 +168,7 @@ namespace SuperbugV2.Driver
                 throw;
             }
 
-            return companies;
+            return deviceActivation;
         }
     }
 }

@@ -167,7 +167,7 @@ namespace SuperbugV2.Driver
         /// </summary>
         private async Task<List<Dictionary<string, object>>> GetRequestVersionAsync()
         {
-            var MessageQueueVm = new List<MessageQueueVM>();
+            var messageQueueVMs = new List<MessageQueueVM>();
             var requestVersionInfoVm = new List<VersionRegistryVM>();
             var requestVersionInfo = new List<Dictionary<string, object>>();
             // Step 1: Get version update info from MessageQueue
@@ -185,12 +185,12 @@ namespace SuperbugV2.Driver
                 {
                     // LIMIT 1 with UpdatedUtcDateTime DESC means only the most recently updated
                     // request is considered. Older ones are ignored.
-                    var queryTempPop1 = @"SELECT * FROM MessageQueues 
+                    var query = @"SELECT * FROM MessageQueues 
                                 WHERE Type = 'SuperbugVersioningSyncInfo'
                                 -- AND Status = @Status  
                                 ORDER BY UpdatedUtcDateTime DESC
                                 LIMIT 1;";
-                    using (MySqlCommand cmd = new MySqlCommand(queryTempPop1, conn, transaction))
+                    using (MySqlCommand cmd = new MySqlCommand(query, conn, transaction))
                     {
                         cmd.Parameters.Add("@Status", MySqlDbType.VarChar);
                         cmd.Parameters["@Status"].Value = "New";
@@ -213,7 +213,7 @@ namespace SuperbugV2.Driver
                             // Check for Id key (safe)
                             if (row.ContainsKey("Id") && row["Id"] != null)
                             {
-                                MessageQueueVm.Add(new MessageQueueVM
+                                messageQueueVMs.Add(new MessageQueueVM
                                 {
                                     Id = Convert.ToInt32(row["Id"]),
                                     Type = row["Type"]?.ToString(),
@@ -228,15 +228,15 @@ namespace SuperbugV2.Driver
                         // use this connection.
                         reader.Close();
 
-                        if (MessageQueueVm.Count > 0)
+                        if (messageQueueVMs.Count > 0)
                         {
                             Console.WriteLine("Successfully get versioning update request.");
-                            await _logger.LogSuccessAsync("Successfully get versioning update request", JsonConvert.SerializeObject(MessageQueueVm, Newtonsoft.Json.Formatting.Indented));
+                            await _logger.LogSuccessAsync("Successfully get versioning update request", JsonConvert.SerializeObject(messageQueueVMs, Newtonsoft.Json.Formatting.Indented));
                         }
                         else
                         {
                             Console.WriteLine("No versioning update request found.");
-                            await _logger.LogSuccessAsync("No versioning update request found.", JsonConvert.SerializeObject(MessageQueueVm, Newtonsoft.Json.Formatting.Indented));
+                            await _logger.LogSuccessAsync("No versioning update request found.", JsonConvert.SerializeObject(messageQueueVMs, Newtonsoft.Json.Formatting.Indented));
                             return requestVersionInfo;
                         }
                     }
@@ -250,7 +250,7 @@ namespace SuperbugV2.Driver
             }
 
             // Step2 : Transfer to RequestVersionInfo
-            foreach (var item in MessageQueueVm)
+            foreach (var item in messageQueueVMs)
             {
                 //Get Job Id
                 int jobId = item.Id;
@@ -263,12 +263,12 @@ namespace SuperbugV2.Driver
                 {
                     // Each array element becomes its own entry, all sharing the queue row Id as
                     // JobId. For example, Id 42 with two versions gives two entries with JobId 42.
-                    foreach(VersionRegistryVM versionRegistAM in versionInfoList)
+                    foreach(VersionRegistryVM versionRegistryVM in versionInfoList)
                     {
-                        string version = versionRegistAM.Version;
-                        string changelog = versionRegistAM.Changelog;
-                        string releaseFile = versionRegistAM.ReleaseFile;
-                        string stage = versionRegistAM.Stage;
+                        string version = versionRegistryVM.Version;
+                        string changelog = versionRegistryVM.Changelog;
+                        string releaseFile = versionRegistryVM.ReleaseFile;
+                        string stage = versionRegistryVM.Stage;
 
                         requestVersionInfoVm.Add(new RequestVersionInfoVM
                         {
@@ -296,7 +296,7 @@ namespace SuperbugV2.Driver
 
         private async Task<List<Dictionary<string, object>>> GetCurrentVersionAsync()
         {
-            var SuperbugVersionVm = new List<SuperbugVersionVM>();
+            var superbugVersionVMs = new List<SuperbugVersionVM>();
             var currentVersionInfo = new List<Dictionary<string, object>>();
             try
             {
@@ -306,11 +306,11 @@ namespace SuperbugV2.Driver
 
                 using (MySqlTransaction transaction = await conn.BeginTransactionAsync())
                 {
-                    var queryTempPop1 = @"
+                    var query = @"
                                 SELECT * FROM SuperbugVersion 
                                 ORDER BY UpdatedUtcDateTime DESC
                                 LIMIT 1;";
-                    using (MySqlCommand cmd = new MySqlCommand(queryTempPop1, conn, transaction))
+                    using (MySqlCommand cmd = new MySqlCommand(query, conn, transaction))
                     {
                         using var reader = await cmd.ExecuteReaderAsync();
                         while (await reader.ReadAsync())
@@ -329,7 +329,7 @@ namespace SuperbugV2.Driver
                             // Check for Version key (safe)
                             if (row.ContainsKey("Version") && row["Version"] != null)
                             {
-                                SuperbugVersionVm.Add(new SuperbugVersionVM
+                                superbugVersionVMs.Add(new SuperbugVersionVM
                                 {
                                     Version = row["Version"]?.ToString(),
                                     UpdatedUtcDateTime = Convert.ToDateTime(row["UpdatedUtcDateTime"]),
@@ -338,15 +338,15 @@ namespace SuperbugV2.Driver
                         }
                         reader.Close();
 
-                        if (SuperbugVersionVm.Count > 0)
+                        if (superbugVersionVMs.Count > 0)
                         {                        
                             Console.WriteLine("Successfully get current versioning.");
-                            await _logger.LogSuccessAsync("Successfully get current versioning", JsonConvert.SerializeObject(SuperbugVersionVm, Newtonsoft.Json.Formatting.Indented));
+                            await _logger.LogSuccessAsync("Successfully get current versioning", JsonConvert.SerializeObject(superbugVersionVMs, Newtonsoft.Json.Formatting.Indented));
                         }
                         else
                         {
                             Console.WriteLine("Failed to get current versioning.");
-                            await _logger.LogErrorAsync("Failed to get current versioning", JsonConvert.SerializeObject(SuperbugVersionVm, Newtonsoft.Json.Formatting.Indented));
+                            await _logger.LogErrorAsync("Failed to get current versioning", JsonConvert.SerializeObject(superbugVersionVMs, Newtonsoft.Json.Formatting.Indented));
                         }
                         
                     }
@@ -359,7 +359,7 @@ namespace SuperbugV2.Driver
             }
 
             // Convert List<SuperbugVersionVM> to "List<Dictionary<string, object>>"
-            currentVersionInfo = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(JsonConvert.SerializeObject(SuperbugVersionVm));
+            currentVersionInfo = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(JsonConvert.SerializeObject(superbugVersionVMs));
 
             return currentVersionInfo;
         }
