@@ -100,8 +100,7 @@ namespace SuperbugV2.Driver
                             var response = await _httpClient.PostAsync(url, content);
                             response.EnsureSuccessStatusCode();
 
-                            var result = await response.Content.ReadAsStringAsync();
-                            var apiResponseStr = result;
+                            var apiResponseStr = await response.Content.ReadAsStringAsync();
 
                             Console.WriteLine("📌 API Response: " + apiResponseStr);
 
@@ -159,8 +158,6 @@ namespace SuperbugV2.Driver
             List<RuleEntityIdsVM> rulesEntityIds = new List<RuleEntityIdsVM>();
             List<MariaEntityThresholdVM> entityThreshold = new List<MariaEntityThresholdVM>();
             var result = new List<Dictionary<string, object>>();
-            List<string> serverGuids = new List<string>();
-            serverGuids.Add(_settings.ServerGuid);
 
             try
             {
@@ -171,8 +168,7 @@ namespace SuperbugV2.Driver
                     //Map thresholds for each rule metric
                     foreach (RuleEntityIdsVM rule in rulesEntityIds)
                     {
-                        var thresholdMapping = await ScalingThresholdMapping(rule.Name);
-                        var thresholds = thresholdMapping;
+                        var thresholds = await ScalingThresholdMapping(rule.Name);
                         // A threshold list already set on the rule is kept. The mapping fills it
                         // only when it is null and the metric has registry ids.
                         if (rule.ThresholdList == null && thresholds.Count > 0)
@@ -341,7 +337,6 @@ namespace SuperbugV2.Driver
                     continue;
                 }
 
-                string entityTypeLabel = rule.EntityType;
                 string entityIdsString = string.Join(",", entityIds.Select(e => AddSqlParameter(parameters, e)));
                 string thresholdIdString = string.Join(",", thresholdList.Select(t => AddSqlParameter(parameters, t)));
 
@@ -367,12 +362,10 @@ namespace SuperbugV2.Driver
                 ";
             // Default filling runs after the lookup, so it only adds pairs this query did not
             // return.
-            List<MariaEntityThresholdVM> entityThresholds = await QueryEntityThreshold(query, entityThreshold, parameters);
-            entityThreshold = entityThresholds;
+            entityThreshold = await QueryEntityThreshold(query, entityThreshold, parameters);
 
             //For default value scenario. It will return the default value for the thresholdId
-            List<MariaEntityThresholdVM> entityThresholdsDefaultValue = await GetDefaultThresholdRegistry(rulesEntityIds, entityThreshold);
-            entityThreshold = entityThresholdsDefaultValue;
+            entityThreshold = await GetDefaultThresholdRegistry(rulesEntityIds, entityThreshold);
 
             return entityThreshold;
         }
@@ -502,8 +495,7 @@ namespace SuperbugV2.Driver
                 WHERE {whereClause}";
 
             // Step 7: Query Entity Threshold
-            List<MariaEntityThresholdVM> entityThresholds = await QueryEntityThreshold(query, entityThreshold, parameters);
-            entityThreshold = entityThresholds;
+            entityThreshold = await QueryEntityThreshold(query, entityThreshold, parameters);
 
             // Group by metric → company → set of unique siteIds
             var metricCompanySiteSets = rulesEntityIds
@@ -563,8 +555,7 @@ namespace SuperbugV2.Driver
                 ";
 
             //Existing entity type = 'Site' and 'Area'
-            List<MariaEntityThresholdVM> entityThresholds = await QueryEntityThreshold(query, entityThreshold);
-            entityThreshold = entityThresholds;
+            entityThreshold = await QueryEntityThreshold(query, entityThreshold);
 
 
             return entityThreshold;
@@ -835,8 +826,7 @@ namespace SuperbugV2.Driver
             var thresholdTypes = BuildThresholdTypes(metric);
 
             // 2. Query the threshold registry for the matching Ids
-            var ids = await FetchThresholdIdsAsync(thresholdTypes);
-            var result = ids;
+            var result = await FetchThresholdIdsAsync(thresholdTypes);
 
             _cache.TryAdd(metric, result);
             return result;

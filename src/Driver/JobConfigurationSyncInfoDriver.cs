@@ -174,7 +174,7 @@ namespace SuperbugV2.Driver
                 {
                     // The result is ignored. If the central service rejects the Queued update, the
                     // row stays in MessageQueues and nothing is retried.
-                    var updating = await CSCUpdateJobStatusInBulkAsync(statuses);
+                    await CSCUpdateJobStatusInBulkAsync(statuses);
                 }
             }
             catch (Exception ex)
@@ -192,12 +192,6 @@ namespace SuperbugV2.Driver
         {
             var data = new List<ScalingThresholdJobVM>();
             var jobConfiguration = new List<Dictionary<string, object>>();
-
-            var scalingThresholds = new List<Dictionary<string, object>>();
-            var pageAccesses = new List<Dictionary<string, object>>();
-
-            var batchArray = new List<string>();
-            batchArray.Add(_settings.ServerGuid);
 
             try
             {
@@ -222,13 +216,11 @@ namespace SuperbugV2.Driver
                     ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
                 });
 
-                var jobs = Array.Empty<ScalingThresholdJobVM>();
                 if (resultData != null)
                 {
-                    jobs = resultData.Data;
                     // Type must match exactly, including case. Jobs of any other type are left
                     // unmarked and can be returned again on the next call.
-                    data = jobs?.Where(x => x.Type == type).ToList() ?? [];
+                    data = resultData.Data?.Where(x => x.Type == type).ToList() ?? [];
 
                     // Converting to dictionaries means the queue payload keeps every serialized
                     // property of the view model, not just selected fields.
@@ -254,7 +246,7 @@ namespace SuperbugV2.Driver
                     {
                         // Retrieved is sent before the caller queues anything. A crash between the
                         // two steps leaves jobs Retrieved with no queue row.
-                        var updating = await CSCUpdateJobStatusInBulkAsync(statuses);
+                        await CSCUpdateJobStatusInBulkAsync(statuses);
                     }
                 }
             }

@@ -38,7 +38,6 @@ namespace SuperbugV2.Driver
             {
                 Console.WriteLine("Sync central versioning job started...");
                 
-                Utility util = new Utility(_settings, _factory, _scheduler);
                 bool success = false;
 
                 string currentVersion = await GetCurrentVersionAsyncV2();
@@ -51,7 +50,6 @@ namespace SuperbugV2.Driver
                     await _logger.LogErrorAsync("Error posting sync versioning from API)", message);
                     return;
                 }
-                ;
                 // A query failure also yields an empty list. That takes the same path as "no
                 // request", so the version is still posted.
                 var requestVersionInfo = await GetRequestVersionAsync();
@@ -265,18 +263,13 @@ namespace SuperbugV2.Driver
                     // JobId. For example, Id 42 with two versions gives two entries with JobId 42.
                     foreach(VersionRegistryVM versionRegistryVM in versionInfoList)
                     {
-                        string version = versionRegistryVM.Version;
-                        string changelog = versionRegistryVM.Changelog;
-                        string releaseFile = versionRegistryVM.ReleaseFile;
-                        string stage = versionRegistryVM.Stage;
-
                         requestVersionInfoVm.Add(new RequestVersionInfoVM
                         {
                             JobId = jobId,
-                            Version = version,
-                            Changelog = changelog,
-                            ReleaseFile = releaseFile,
-                            Stage = stage
+                            Version = versionRegistryVM.Version,
+                            Changelog = versionRegistryVM.Changelog,
+                            ReleaseFile = versionRegistryVM.ReleaseFile,
+                            Stage = versionRegistryVM.Stage
                         });
                     }
                 }
@@ -394,8 +387,6 @@ namespace SuperbugV2.Driver
         private async Task<bool> GetMatchRequestCurrentVersionAsync(List<Dictionary<string, object>> requestVersionInfo, string currentVersion)
         {
             bool success = false;
-            string responseJson = "";  //JSON string
-            Dictionary<string, string> response = null;
 
             // check for null variables if necessary
             if (requestVersionInfo == null || requestVersionInfo.Count == 0)
@@ -409,8 +400,6 @@ namespace SuperbugV2.Driver
                 Console.WriteLine("No current superbug version found for comparison");
                 return success;
             }
-
-            Utility util = new Utility(_settings, _factory, _scheduler);
 
             // Convert.ToInt32 throws if JobId is missing or not numeric. A missing key throws
             // KeyNotFoundException. Either one reaches Execute's catch.
@@ -429,7 +418,6 @@ namespace SuperbugV2.Driver
             // check if the version matches the current version
             foreach (var item in requestVersionInfoVm)
             {
-                long jobId = item.JobId; // Accessing the JobId property of the current item
                 string requestVersion = item.Version;
 
                 // check if the request version matches the current version
@@ -444,7 +432,7 @@ namespace SuperbugV2.Driver
                     Console.WriteLine("Failed to update Superbug version");
                     await _logger.LogErrorAsync("Failed to update Superbug versioin", "Update version request: " + requestVersion + "; Current Superbug version: " + currentVersion);
                 }
-            };
+            }
 
             return success;
         }

@@ -89,13 +89,7 @@ namespace SuperbugV2.Factory
                             List<ScalingThresholdVM> payload = job.PayloadVm ?? new List<ScalingThresholdVM>();
                             foreach (var item in payload)
                             {
-                                var tresholdId = item.ThresholdId;
-                                var tresholdValue = item.Value;
-                                var tresholdValue2 = item.Value2;
-                                var tresholdMetric = item.Metric;
-                                var tresholdMethod = item.Method;
-                                var tresholdCron = item.Cron;
-                                var thresHold = new ScalingThresholdInfoVM
+                                var threshold = new ScalingThresholdInfoVM
                                 {
                                     JobId = jobId,
                                     JobType = jobType,
@@ -106,22 +100,22 @@ namespace SuperbugV2.Factory
                                     EntityId = entityId,
                                     Data = new ScalingThresholdVM
                                     {
-                                        ThresholdId = tresholdId,
-                                        Value = tresholdValue,
-                                        Value2 = tresholdValue2,
-                                        Metric = tresholdMetric,
-                                        Method = tresholdMethod,
-                                        Cron = tresholdCron
+                                        ThresholdId = item.ThresholdId,
+                                        Value = item.Value,
+                                        Value2 = item.Value2,
+                                        Metric = item.Metric,
+                                        Method = item.Method,
+                                        Cron = item.Cron
                                     },
                                     RetryCount = retryCount,
                                     MaxRetry = maxRetry,
                                     IncludeInReporting = includeInReporting
                                 };
-                                thresholdList.Add(thresHold);
+                                thresholdList.Add(threshold);
                             }
 
                             // Update to Triggered
-                            bool success = await CSCUpdateJobStatusAsync(jobId, ConfigurationJobStatusEnum.Triggered.ToString(), null, null);
+                            await CSCUpdateJobStatusAsync(jobId, ConfigurationJobStatusEnum.Triggered.ToString(), null, null);
                             // Create, Update and Delete share the threshold-table path, which
                             // chooses insert, update or delete itself from thres.Action and
                             // whether a row exists. Enable and Disable share the scaling-rule
@@ -246,7 +240,7 @@ namespace SuperbugV2.Factory
                                             // here, with RetryCount 1.
                                             foreach (var failedJobId in failedJobIds)
                                             {
-                                                bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messages}", 1);
+                                                await CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messages}", 1);
                                             }
                                         }
                                     }
@@ -419,7 +413,7 @@ namespace SuperbugV2.Factory
                                 retryCount = retryCount + 1;
                                 if (updateJobStatus != "")
                                 {
-                                    bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, exMsg, retryCount);
+                                    await CSCUpdateJobStatusAsync(jobId, updateJobStatus, exMsg, retryCount);
                                 }
                             }
                             thresStatus.Add(new Dictionary<string, object>
@@ -435,13 +429,13 @@ namespace SuperbugV2.Factory
                 if (finalSuccess)
                 {
                     updateJobStatus = ConfigurationJobStatusEnum.Completed.ToString();
-                    bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
+                    await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
                     break;
                 }
                 else
                 {
                     updateJobStatus = ConfigurationJobStatusEnum.Failed.ToString();
-                    bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
+                    await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
                     // When a failed pass did not increment retryCount, this branch repeats with
                     // the same count and has no further bound.
                     if (retryCount < maxRetry)
@@ -458,7 +452,7 @@ namespace SuperbugV2.Factory
                         // Reached once retryCount hits maxRetry; the Failed status was already
                         // sent just above, so the server gets Failed and then PermanentlyFailed.
                         updateJobStatus = ConfigurationJobStatusEnum.PermanentlyFailed.ToString();
-                        isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
+                        await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
                         break;
                     }
                 }
@@ -570,7 +564,7 @@ namespace SuperbugV2.Factory
                         {
                             // Status calls in this method use thres.JobId with a null retry count.
                             // Only the pass-level calls below send retryCount.
-                            bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, exMsg, null);
+                            await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, exMsg, null);
                         }
                     }
                     // ✅ Filter rules that contain the specific metric in params.action.metric
@@ -694,7 +688,7 @@ namespace SuperbugV2.Factory
                             retryCount = retryCount + 1;
                             if (updateJobStatus != "")
                             {
-                                bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, exMsg, null);
+                                await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, exMsg, null);
                             }
                         }
                     }
@@ -730,10 +724,9 @@ namespace SuperbugV2.Factory
                                 parameters = new { }
                             }
                         };
-                        string ruleName = metric;
                         var createRuleVM = new CreateRuleVM
                         {
-                            Name = ruleName,
+                            Name = metric,
                             CompanyId = thres.CompanyId,
                             Params = actionParams,
                             RuleType = RuleType.DataScalingRule,
@@ -756,13 +749,13 @@ namespace SuperbugV2.Factory
                         if (thres != thresholdList.Last()) continue;
                         finalSuccess = true;
                         updateJobStatus = ConfigurationJobStatusEnum.Completed.ToString();
-                        bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, errorMsg, retryCount);
+                        await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, errorMsg, retryCount);
                         break;
                     }
                     else
                     {
                         updateJobStatus = ConfigurationJobStatusEnum.Failed.ToString();
-                        bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, errorMsg, retryCount);
+                        await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, errorMsg, retryCount);
                         if (retryCount < maxRetry)
                         {
                             int delaySeconds = RetryAutoRecoveryAsync(retryCount);
@@ -776,7 +769,7 @@ namespace SuperbugV2.Factory
                             updateJobStatus = ConfigurationJobStatusEnum.PermanentlyFailed.ToString();
                             // Uses the first threshold's jobId, while the other calls use
                             // thres.JobId; they are equal when all thresholds share one job.
-                            isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
+                            await CSCUpdateJobStatusAsync(jobId, updateJobStatus, errorMsg, retryCount);
                             break;
                         }
                     }
@@ -821,7 +814,7 @@ namespace SuperbugV2.Factory
                     retryCount = retryCount + 1;
                     if (updateJobStatus != "")
                     {
-                        bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, exMsg, null);
+                        await CSCUpdateJobStatusAsync(jobId, updateJobStatus, exMsg, null);
                     }
                 }
                 else
@@ -841,7 +834,7 @@ namespace SuperbugV2.Factory
                 retryCount = retryCount + 1;
                 if (updateJobStatus != "")
                 {
-                    bool isSuccessUpdateStatus = await CSCUpdateJobStatusAsync(jobId, updateJobStatus, $"{ex}", null);
+                    await CSCUpdateJobStatusAsync(jobId, updateJobStatus, $"{ex}", null);
                 }
             }
             return insertSuccess;

@@ -119,7 +119,7 @@ namespace SuperbugV2.Factory
                                 // Every payload item marks its job as Triggered before it is
                                 // dispatched. A job with three items is therefore marked Triggered
                                 // three times.
-                                bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, ConfigurationJobStatusEnum.Triggered.ToString(), null, null);
+                                await _util.CSCUpdateJobStatusAsync(jobId, ConfigurationJobStatusEnum.Triggered.ToString(), null, null);
 
                                 // A change key that matches none of these cases adds nothing to
                                 // the job list, so it neither passes nor fails the batch on its
@@ -237,7 +237,7 @@ namespace SuperbugV2.Factory
                                     // The failure is reported against each job that failed.
                                     foreach (var failedJobId in failedJobIds)
                                     {
-                                        bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messages}", 1);
+                                        await _util.CSCUpdateJobStatusAsync(failedJobId, ConfigurationJobStatusEnum.Failed.ToString(), $"Error in ProcessQueuesInBulkAsync: {messages}", 1);
                                     }
                                 }
                             }
@@ -395,7 +395,7 @@ namespace SuperbugV2.Factory
                                         retryCount = retryCount + 1;
                                         if (jobStatus != "")
                                         {
-                                            bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, exMsg, retryCount);
+                                            await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, exMsg, retryCount);
                                         }
                                     }
                                     Dictionary<string, object> accessInfo = new Dictionary<string, object>()
@@ -425,13 +425,13 @@ namespace SuperbugV2.Factory
                 if (finalSuccess)
                 {
                     jobStatus = ConfigurationJobStatusEnum.Completed.ToString();
-                    bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                    await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                     break;
                 }
                 else
                 {
                     jobStatus = ConfigurationJobStatusEnum.Failed.ToString();
-                    bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                    await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                     // retryCount has already been raised by each failed write in this round. Two
                     // failures in one round therefore use up two retries.
                     if (retryCount < maxRetry)
@@ -449,7 +449,7 @@ namespace SuperbugV2.Factory
                     else
                     {
                         jobStatus = ConfigurationJobStatusEnum.PermanentlyFailed.ToString();
-                        isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                        await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                         break;
                     }
                 }
@@ -608,7 +608,7 @@ namespace SuperbugV2.Factory
                                                 retryCount = retryCount + 1;
                                                 if (jobStatus != "")
                                                 {
-                                                    bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, exMsg, retryCount);
+                                                    await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, exMsg, retryCount);
                                                 }
                                             }
                                             // The page key is recorded as its original string, not
@@ -641,13 +641,13 @@ namespace SuperbugV2.Factory
                     if (finalSuccess)
                     {
                         jobStatus = ConfigurationJobStatusEnum.Completed.ToString();
-                        bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                        await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                         break;
                     }
                     else
                     {
                         jobStatus = ConfigurationJobStatusEnum.Failed.ToString();
-                        bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                        await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                         if (retryCount < maxRetry)
                         {
                             accessStatus = new List<Dictionary<string, object>>();
@@ -658,7 +658,7 @@ namespace SuperbugV2.Factory
                         else
                         {
                             jobStatus = ConfigurationJobStatusEnum.PermanentlyFailed.ToString();
-                            isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                            await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                             break;
                         }
                     }
@@ -790,7 +790,7 @@ namespace SuperbugV2.Factory
                                         retryCount = retryCount + 1;
                                         if (jobStatus != "")
                                         {
-                                            bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, exMsg, retryCount);
+                                            await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, exMsg, retryCount);
                                         }
                                     }
                                     Dictionary<string, object> accessInfo = new Dictionary<string, object>()
@@ -820,13 +820,13 @@ namespace SuperbugV2.Factory
                 if (finalSuccess)
                 {
                     jobStatus = ConfigurationJobStatusEnum.Completed.ToString();
-                    bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                    await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                     break;
                 }
                 else
                 {
                     jobStatus = ConfigurationJobStatusEnum.Failed.ToString();
-                    bool isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                    await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                     if (retryCount < maxRetry)
                     {
                         accessStatus = new List<Dictionary<string, object>>();
@@ -837,7 +837,7 @@ namespace SuperbugV2.Factory
                     else
                     {
                         jobStatus = ConfigurationJobStatusEnum.PermanentlyFailed.ToString();
-                        isSyncSuccess = await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
+                        await _util.CSCUpdateJobStatusAsync(jobId, jobStatus, errorMsg, retryCount);
                         break;
                     }
                 }

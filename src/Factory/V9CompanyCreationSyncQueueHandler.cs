@@ -59,52 +59,31 @@ namespace SuperbugV2.Factory
 
                 List<Dictionary<string, object>> jobIds = new List<Dictionary<string, object>>();
                 List<CompanyCreationRequestVM> payload = new List<CompanyCreationRequestVM>();
-                long jobId;
                 if (detailsVMs != null)
                 {
                     foreach (CompanyCreationDetailsVM detailsVM in detailsVMs)
                     {
-                        long companyRequestId = detailsVM.Id;
-                        string targetServerGuid = detailsVM.ServerGuid;
-                        string companyName = detailsVM.CompanyName;
-                        long companyId = detailsVM.CompanyId;
-                        string userEmailAddress = detailsVM.UserEmailAddress;
-                        long odooPartnerId = detailsVM.OdooPartnerId;
-                        long resellerId = detailsVM.ResellerId;
-                        long accountManagerId = detailsVM.AccountManagerId;
-                        string requestFinancialEntityName = detailsVM.RequestFinancialEntityName;
-                        DateTime requestBillingActivationDate = detailsVM.RequestBillingActivationDate;
-                        string requestBillingPaymentTerm = detailsVM.RequestBillingPaymentTerm;
-                        string requestBillingCycle = detailsVM.RequestBillingCycle;
-                        string salesOrderId = detailsVM.SalesOrderId;
-                        int productType = detailsVM.ProductType;
-                        int requestType = detailsVM.RequestType;
-                        string fileIds = detailsVM.FileIds;
-                        int industry = detailsVM.Industry;
-                        string phone = detailsVM.Phone;
-                        long projectId = detailsVM.ProjectId;
-
                         payload.Add(new CompanyCreationRequestVM
                         {
-                            CompanyRequestId = companyRequestId,
-                            ServerGuid = targetServerGuid,
-                            CompanyName = companyName,
-                            CompanyId = companyId,
-                            UserEmailAddress = userEmailAddress,
-                            OdooPartnerId = odooPartnerId,
-                            ResellerId = resellerId,
-                            AccountManagerId = accountManagerId,
-                            RequestFinancialEntityName = requestFinancialEntityName,
-                            RequestBillingActivationDate = requestBillingActivationDate,
-                            RequestBillingPaymentTerm = requestBillingPaymentTerm,
-                            RequestBillingCycle = requestBillingCycle,
-                            SalesOrderId = salesOrderId,
-                            ProductType = productType,
-                            RequestType = requestType,
-                            FileIds = fileIds,
-                            Industry = industry,
-                            Phone = phone,
-                            ProjectId = projectId
+                            CompanyRequestId = detailsVM.Id,
+                            ServerGuid = detailsVM.ServerGuid,
+                            CompanyName = detailsVM.CompanyName,
+                            CompanyId = detailsVM.CompanyId,
+                            UserEmailAddress = detailsVM.UserEmailAddress,
+                            OdooPartnerId = detailsVM.OdooPartnerId,
+                            ResellerId = detailsVM.ResellerId,
+                            AccountManagerId = detailsVM.AccountManagerId,
+                            RequestFinancialEntityName = detailsVM.RequestFinancialEntityName,
+                            RequestBillingActivationDate = detailsVM.RequestBillingActivationDate,
+                            RequestBillingPaymentTerm = detailsVM.RequestBillingPaymentTerm,
+                            RequestBillingCycle = detailsVM.RequestBillingCycle,
+                            SalesOrderId = detailsVM.SalesOrderId,
+                            ProductType = detailsVM.ProductType,
+                            RequestType = detailsVM.RequestType,
+                            FileIds = detailsVM.FileIds,
+                            Industry = detailsVM.Industry,
+                            Phone = detailsVM.Phone,
+                            ProjectId = detailsVM.ProjectId
                         });
 
                     }
@@ -122,11 +101,6 @@ namespace SuperbugV2.Factory
                         }
                         return false;
                     });
-
-                    // The unboxing cast only works because JobId is stored as a long
-                    // CompanyRequestId; storing another numeric type would throw
-                    // InvalidCastException here.
-                    jobId = jobIds.Count > 0 ? (long)jobIds[0]["JobId"] : 0;
 
                     try
                     {
@@ -227,7 +201,6 @@ namespace SuperbugV2.Factory
                 validateRetryCount = 0;
 
                 string targetServerGuid = payload.ServerGuid;
-                string companyName = payload.CompanyName;
                 string userEmailAddress = payload.UserEmailAddress;
                 string requestFinancialEntityName = payload.RequestFinancialEntityName;
 
@@ -406,9 +379,7 @@ namespace SuperbugV2.Factory
                 var response = await _httpClient.GetAsync(getCompanyCreationStatusUrl);
                 response.EnsureSuccessStatusCode();
 
-                var result = await response.Content.ReadAsStringAsync();
-
-                var cleanedResult = result;
+                var cleanedResult = await response.Content.ReadAsStringAsync();
 
                 Console.WriteLine("📌 API Response: " + cleanedResult);
 
