@@ -147,7 +147,7 @@ namespace SuperbugV2.Driver
                     else
                     {
                         //exponential back-off delay
-                        int retryAfterSec = util.RetryAutoRecoveryAsync(retryCount);
+                        int retryAfterSec = util.RetryAutoRecovery(retryCount);
                         // Utility computes the wait from the attempt count, which is 1 or 2 here.
                         Console.WriteLine($"Retry attempt {retryCount}, waiting {retryAfterSec} seconds...");
                         // only use Task.Delay in async method

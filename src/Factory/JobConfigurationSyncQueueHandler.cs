@@ -443,7 +443,7 @@ namespace SuperbugV2.Factory
                         thresStatus = new List<Dictionary<string, object>>();
                         // Backoff uses the updated retryCount, for example retryCount 2 waits 30 s
                         // and 3 waits 120 s. Any other value waits 0 s.
-                        int delaySeconds = RetryAutoRecoveryAsync(retryCount);
+                        int delaySeconds = RetryAutoRecovery(retryCount);
                         Console.WriteLine($"Retry attempt {retryCount}, waiting {delaySeconds} seconds...");
                         await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
                     }
@@ -758,7 +758,7 @@ namespace SuperbugV2.Factory
                         await CSCUpdateJobStatusAsync(thres.JobId, updateJobStatus, errorMsg, retryCount);
                         if (retryCount < maxRetry)
                         {
-                            int delaySeconds = RetryAutoRecoveryAsync(retryCount);
+                            int delaySeconds = RetryAutoRecovery(retryCount);
                             Console.WriteLine($"Retry attempt {retryCount}, waiting {delaySeconds} seconds...");
                             await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
                             // The next attempt starts again from the first threshold.
@@ -892,9 +892,9 @@ namespace SuperbugV2.Factory
 
         /// <summary>
         /// Maps the attempt number to a wait in seconds: 1 → 0 s, 2 → 30 s, 3 → 120 s, anything
-        /// else → 0 s. Despite the name, it is synchronous.
+        /// else → 0 s.
         /// </summary>
-        public int RetryAutoRecoveryAsync(int retryCount)
+        public int RetryAutoRecovery(int retryCount)
         {
             var delaySeconds = 0;
             switch (retryCount)

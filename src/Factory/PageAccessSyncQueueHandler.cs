@@ -442,7 +442,7 @@ namespace SuperbugV2.Factory
                         accessStatus = new List<Dictionary<string, object>>();
                         // The wait length in seconds comes from the utility and depends on the
                         // current retry count.
-                        int delay = _util.RetryAutoRecoveryAsync(retryCount);
+                        int delay = _util.RetryAutoRecovery(retryCount);
                         Console.WriteLine($"Retry attempt {retryCount}, waiting {delay} seconds...");
                         await Task.Delay(TimeSpan.FromSeconds(delay));
                     }
@@ -651,7 +651,7 @@ namespace SuperbugV2.Factory
                         if (retryCount < maxRetry)
                         {
                             accessStatus = new List<Dictionary<string, object>>();
-                            int delay = _util.RetryAutoRecoveryAsync(retryCount);
+                            int delay = _util.RetryAutoRecovery(retryCount);
                             Console.WriteLine($"Retry attempt {retryCount}, waiting {delay} seconds...");
                             await Task.Delay(TimeSpan.FromSeconds(delay));
                         }
@@ -830,7 +830,7 @@ namespace SuperbugV2.Factory
                     if (retryCount < maxRetry)
                     {
                         accessStatus = new List<Dictionary<string, object>>();
-                        int delay = _util.RetryAutoRecoveryAsync(retryCount);
+                        int delay = _util.RetryAutoRecovery(retryCount);
                         Console.WriteLine($"Retry attempt {retryCount}, waiting {delay} seconds...");
                         await Task.Delay(TimeSpan.FromSeconds(delay));
                     }

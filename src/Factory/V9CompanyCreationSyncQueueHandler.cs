@@ -408,7 +408,7 @@ namespace SuperbugV2.Factory
         }
 
         // Method to determine retry delay based on retry count
-        public int RetryAutoRecoveryAsync(int retryCount)
+        public int RetryAutoRecovery(int retryCount)
         {
             int delaySeconds = 0;
 

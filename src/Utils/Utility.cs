@@ -108,7 +108,7 @@ namespace SuperbugV2.Utils
         /// Gives a delay in seconds: a retry count of 2 gives 30, 3 gives 120 (2 * 60), and any
         /// other value gives 0.
         /// </summary>
-        public int RetryAutoRecoveryAsync(int retryCount)
+        public int RetryAutoRecovery(int retryCount)
         {
             //30sec, 2min
             int retryIntervalSec = 0;
