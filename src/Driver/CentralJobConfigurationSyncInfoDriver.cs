@@ -727,18 +727,18 @@ namespace SuperbugV2.Driver
 
 
             //Step 3: Insert missing ones with default values
-            foreach (var search in missing)
+            foreach (var combination in missing)
             {
-                var thresData = await ThresholdRegistryDefaultValue(search.ThresholdId);
+                var thresData = await ThresholdRegistryDefaultValue(combination.ThresholdId);
                 entityThreshold.Add(new MariaEntityThresholdVM
                 {
                     EntityType = "Area",
-                    EntityId = search.AreaId,
-                    ThresholdId = search.ThresholdId,
+                    EntityId = combination.AreaId,
+                    ThresholdId = combination.ThresholdId,
                     Value = thresData.DefaultValue,
                     Value2 = thresData.DefaultValue2,
                     LastUpdatedUtcDateTime = DateTime.UtcNow,
-                    CompanyId = search.Comp,
+                    CompanyId = combination.Comp,
                     IncludeInReporting = 1
                 });
             }

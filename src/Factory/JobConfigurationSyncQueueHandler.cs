@@ -513,12 +513,12 @@ namespace SuperbugV2.Factory
                             {
                                 while (await reader.ReadAsync())
                                 {
-                                    var readThreshold = new Dictionary<string, dynamic>();
+                                    var readRule = new Dictionary<string, dynamic>();
                                     for (int i = 0; i < reader.FieldCount; i++)
                                     {
                                         string columnName = reader.GetName(i);
                                         object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                                        readThreshold[columnName] = value;
+                                        readRule[columnName] = value;
                                     }
                                     // The rule row is mapped by column name; a missing column or
                                     // an unexpected NULL in a non-nullable field (ID, RuleType,
@@ -545,7 +545,7 @@ namespace SuperbugV2.Factory
                                         LastUpdatedUtcDateTime = reader.IsDBNull(reader.GetOrdinal("LastUpdatedUtcDateTime")) ? (DateTime?)null : reader.GetDateTime(reader.GetOrdinal("LastUpdatedUtcDateTime")),
                                         Version = reader["Version"] as string
                                     });
-                                    existingScalingRules.Add(readThreshold);
+                                    existingScalingRules.Add(readRule);
                                 }
                                 await reader.CloseAsync();
                             }

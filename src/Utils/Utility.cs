@@ -76,14 +76,14 @@ namespace SuperbugV2.Utils
                         $"📌 API Response: {responseContent}");
 
                 // Deserialize the response
-                var thirdPartyApiResponse = JsonConvert.DeserializeObject<ConfigurationJobApiResponse>(responseContent,
+                var apiResponse = JsonConvert.DeserializeObject<ConfigurationJobApiResponse>(responseContent,
                     jsonSettings);
 
                 // A null result, such as from an empty body, falls through to the final return
                 // false.
-                if (thirdPartyApiResponse != null)
+                if (apiResponse != null)
                 {
-                    if (thirdPartyApiResponse.Status == 200)
+                    if (apiResponse.Status == 200)
                     {
                         Console.WriteLine($"Successfully call CSC update job status Api to {status}.");
                         return true;
